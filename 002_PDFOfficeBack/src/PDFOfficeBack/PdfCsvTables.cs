@@ -109,7 +109,7 @@ namespace PDFOfficeBack
                 }
                 worksheet.AutoFitColumns();
             }
-            workbook.Save(target, SaveFormat.Xlsx);
+            workbook.Save(target, Aspose.Cells.SaveFormat.Xlsx);
         }
 
         private static TableData ReadTable(AbsorbedTable table, int pageNumber)

@@ -27,29 +27,6 @@ using LoadOptions = Aspose.Pdf.LoadOptions;
 
 namespace PDFOfficeBack
 {
-    public sealed class WatermarkSettings
-    {
-        public string Kind { get; set; } = "image";
-        public string ImagePath { get; set; } = "";
-        public string Text { get; set; } = "";
-        public string FontPath { get; set; } = "";
-        public double FontSize { get; set; } = 48;
-        public string Color { get; set; } = "#808080";
-        public double Transparency { get; set; } = 90;
-        public double Angle { get; set; }
-        public string Placement { get; set; } = "center";
-        public double Spacing { get; set; } = 50;
-        public int FontFaceIndex { get; set; }
-    }
-
-    public sealed class PreviewRequest
-    {
-        public long Id { get; set; }
-        public string Source { get; set; } = "";
-        public string Output { get; set; } = "";
-        public WatermarkSettings Settings { get; set; }
-    }
-
     class Program
     {
         public static void SetLicenseUsingEmbeddedResource()

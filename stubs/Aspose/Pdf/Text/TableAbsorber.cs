@@ -39,7 +39,7 @@ namespace Aspose.Pdf.Text
         public Rectangle Rectangle { get; internal set; }
     }
 
-    public sealed class TextState
+    public sealed partial class TextState
     {
         public float FontSize { get; internal set; }
     }

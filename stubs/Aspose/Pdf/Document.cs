@@ -63,7 +63,15 @@ namespace Aspose.Pdf
         {
             using var stream = new MemoryStream();
             Pdf.Save(stream, false);
-            return stream.ToArray();
+            var bytes = stream.ToArray();
+
+            // PDFsharp saves a document only once, so the saved bytes are opened again in its place
+            // and the pages rebound, which lets the document be edited and saved again.
+            var saved = Pdf;
+            Pdf = PdfReader.Open(new MemoryStream(bytes), PdfDocumentOpenMode.Modify);
+            Pages.Rebind();
+            saved.Dispose();
+            return bytes;
         }
 
         /// <summary>The document as it stands now, opened for reading text and positions with PdfPig.</summary>
@@ -119,6 +127,15 @@ namespace Aspose.Pdf
 
         internal int IndexOf(Page page) => pages.IndexOf(page) + 1;
 
+        /// <summary>Points every page at its counterpart in the document's current PDFsharp document.</summary>
+        internal void Rebind()
+        {
+            for (int i = 0; i < pages.Count; i++)
+            {
+                pages[i].PdfPage = document.Pdf.Pages[i];
+            }
+        }
+
         private int CheckIndex(int index)
         {
             if (index < 1 || index > pages.Count)
@@ -139,7 +156,7 @@ namespace Aspose.Pdf
 
         internal Document Document { get; }
 
-        internal PdfPage PdfPage { get; }
+        internal PdfPage PdfPage { get; set; }
 
         /// <summary>The page's current number in its document, from 1.</summary>
         internal int Number => Document.Pages.IndexOf(this);

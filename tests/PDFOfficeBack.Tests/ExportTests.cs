@@ -1,8 +1,6 @@
-using System.IO.Compression;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
-using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Validation;
 using S = DocumentFormat.OpenXml.Spreadsheet;
@@ -101,7 +99,7 @@ public class ExportTests
 
         var html = File.ReadAllText(target);
         Assert.Equal(2, Regex.Matches(html, "class=\"page\"").Count);
-        Assert.Equal("Second page Fish & <chips> Third page Name Total", Text(html[html.IndexOf("<body>")..]));
+        Assert.Equal("Second page Fish & <chips> Third page Name Total", Text(html));
     }
 
     /// <summary>The text of an HTML document, its elements' text joined by single spaces.</summary>

@@ -61,10 +61,15 @@ namespace Aspose.Pdf
         /// <summary>The document as it stands now, written as PDF bytes; the document stays open for more edits.</summary>
         internal byte[] ToBytes()
         {
+            // PDFsharp saves a document only once and refuses edits after that, so later calls
+            // (reading page after page, then saving) get the bytes of that one save.
+            if (savedBytes != null) return savedBytes;
             using var stream = new MemoryStream();
             Pdf.Save(stream, false);
-            return stream.ToArray();
+            return savedBytes = stream.ToArray();
         }
+
+        private byte[] savedBytes;
 
         /// <summary>The document as it stands now, opened for reading text and positions with PdfPig.</summary>
         internal UglyToad.PdfPig.PdfDocument OpenForReading() => UglyToad.PdfPig.PdfDocument.Open(ToBytes());

@@ -8,6 +8,20 @@ using System.IO;
 
 namespace QuaroTro;
 
+/// <summary>
+/// Which files a list accepts. Pdf and EPub are other names for PdfOnly and EpubOnly.
+/// </summary>
+internal enum FileListInputKind
+{
+    PdfOnly,
+    ImagesOnly,
+    PdfAndImages,
+    EpubOnly,
+    Xps,
+    Pdf = PdfOnly,
+    EPub = EpubOnly
+}
+
 internal sealed class FileListInputFile
 {
     public required string FileName { get; init; }
@@ -244,7 +258,7 @@ internal static class FileListInputHelper
         addFiles(files);
     }
 
-    private static List<FileListInputFile> CollectFiles(
+    internal static List<FileListInputFile> CollectFiles(
         IEnumerable<string> paths,
         FileListInputKind inputKind)
     {
@@ -300,9 +314,9 @@ internal static class FileListInputHelper
             return;
         }
 
-        // E-books are counted as one page each, so only PDF and image files are opened to count
-        // their pages.
-        var pageCount = inputKind == FileListInputKind.EpubOnly
+        // E-books and XPS documents are counted as one page each, so only PDF and image files are
+        // opened to count their pages.
+        var pageCount = inputKind is FileListInputKind.EpubOnly or FileListInputKind.Xps
             ? 1
             : PdfiumExtendLib.get_file_page_count(fileName, null);
 
@@ -338,6 +352,7 @@ internal static class FileListInputHelper
         return inputKind switch
         {
             FileListInputKind.EpubOnly => extension.Equals(".epub", StringComparison.OrdinalIgnoreCase),
+            FileListInputKind.Xps => extension.Equals(".xps", StringComparison.OrdinalIgnoreCase),
             FileListInputKind.PdfOnly => PdfExtensions.Contains(extension),
             FileListInputKind.ImagesOnly => ImageExtensions.Contains(extension),
             FileListInputKind.PdfAndImages => PdfExtensions.Contains(extension) || ImageExtensions.Contains(extension),

@@ -376,9 +376,10 @@ namespace QuaroTro
                 string text2 = text + Path.GetFileNameWithoutExtension(srcFile.FileName);
                 text2 += ".pdf";
                 // Existing files are never overwritten. If "photo.pdf" exists, "photo1.pdf" is
-                // tried, then "photo2.pdf", and so on.
+                // tried, then "photo2.pdf", and so on. A name given to an earlier file of this batch
+                // counts as taken too, so "a.jpg" and "a.png" don't both become "a.pdf".
                 int num2 = 1;
-                while (Path.Exists(text2))
+                while (Path.Exists(text2) || Array.IndexOf(objFileList, text2, 0, num) >= 0)
                 {
 
                     string text3 = Path.GetFileNameWithoutExtension(srcFile.FileName);

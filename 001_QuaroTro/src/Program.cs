@@ -11,7 +11,7 @@ namespace QuaroTro
             // With this exact first argument (compared case-sensitively) the process runs only the
             // crash helper and never starts the UI.
             if (args.Length > 0 && args[0].Equals(
-                "--leopdf-crash-reporter",
+                WindowsCrashCapture.HelperArgument,
                 StringComparison.Ordinal))
             {
                 return WindowsCrashCapture.RunHelper(args);

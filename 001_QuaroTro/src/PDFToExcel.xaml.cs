@@ -71,7 +71,7 @@ namespace QuaroTro
             // Refreshes the text immediately so the current value or the localized unavailable
             // text shows while the entitlement request runs.
             OnPropertyChanged(nameof(AvailablePagesText));
-            await OfficeConversionUi.RefreshEntitlementAsync(this, SetAvailablePages, forceSoftReload: false);
+            await OfficeConversionUi.RefreshEntitlementAsync(this, SetAvailablePages, showError: false);
         }
 
         private void OfficePageUnloaded(object sender, RoutedEventArgs e)
@@ -93,7 +93,7 @@ namespace QuaroTro
             if (OfficeConversionUi.ShowPurchaseWindow(this))
             {
                 // Reloads the credit count only after the purchase window reports success.
-                await OfficeConversionUi.RefreshEntitlementAsync(this, SetAvailablePages, forceSoftReload: true);
+                await OfficeConversionUi.RefreshEntitlementAsync(this, SetAvailablePages, showError: true);
             }
         }
 

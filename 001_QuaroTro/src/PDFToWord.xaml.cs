@@ -64,7 +64,7 @@ namespace QuaroTro
             await OfficeConversionUi.RefreshEntitlementAsync(
                 this,
                 SetAvailablePages,
-                interactive: false);
+                showError: false);
         }
 
         void OfficePageUnloaded(object sender, RoutedEventArgs e)
@@ -90,7 +90,7 @@ namespace QuaroTro
                 await OfficeConversionUi.RefreshEntitlementAsync(
                     this,
                     SetAvailablePages,
-                    interactive: true);
+                    showError: true);
             }
         }
 

@@ -33,8 +33,10 @@ namespace Aspose.Words
                 writer.PageWidth = pageSize.Width.Value / 20.0;
                 writer.PageHeight = pageSize.Height.Value / 20.0;
             }
+            // The left margin serves all four sides; one of a quarter of the page or more is
+            // left at the default so the text keeps room.
             var margin = section?.GetFirstChild<W.PageMargin>();
-            if (margin?.Left?.Value > 0 && margin.Left.Value * 2 / 20.0 < writer.PageWidth / 2)
+            if (margin?.Left?.Value > 0 && margin.Left.Value / 20.0 < writer.PageWidth / 4)
             {
                 writer.Margin = margin.Left.Value / 20.0;
             }

@@ -50,13 +50,17 @@ public class ImportTests
             var part = pptx.AddPresentationPart();
             var ids = new P.SlideIdList();
             part.Presentation = new P.Presentation(ids, new P.SlideSize { Cx = 9144000, Cy = 5143500 });
-            foreach (var text in new[] { "Quarterly results", "Next steps" })
+            // The first slide's shape has its own box one inch from the left; the second's is a
+            // title placeholder that takes its box, two inches from the left, from the layout.
+            var box = new P.ShapeProperties(new A.Transform2D(new A.Offset { X = 914400, Y = 914400 }, new A.Extents { Cx = 5486400, Cy = 914400 }));
+            var title = new P.PlaceholderShape { Type = P.PlaceholderValues.Title };
+            var layout = new P.SlideLayout(new P.CommonSlideData(new P.ShapeTree(TextShape(
+                (P.PlaceholderShape)title.CloneNode(true), new P.ShapeProperties(new A.Transform2D(new A.Offset { X = 1828800, Y = 457200 }, new A.Extents { Cx = 5486400, Cy = 914400 })), ""))));
+            foreach (var shape in new[] { TextShape(null, box, "Quarterly results"), TextShape(title, new P.ShapeProperties(), "Next steps") })
             {
                 var slide = part.AddNewPart<SlidePart>();
-                slide.Slide = new P.Slide(new P.CommonSlideData(new P.ShapeTree(new P.Shape(
-                    new P.NonVisualShapeProperties(new P.NonVisualDrawingProperties { Id = 2, Name = "Text" }, new P.NonVisualShapeDrawingProperties(), new P.ApplicationNonVisualDrawingProperties()),
-                    new P.ShapeProperties(new A.Transform2D(new A.Offset { X = 914400, Y = 914400 }, new A.Extents { Cx = 5486400, Cy = 914400 })),
-                    new P.TextBody(new A.BodyProperties(), new A.Paragraph(new A.Run(new A.RunProperties { FontSize = 2400 }, new A.Text(text))))))));
+                slide.AddNewPart<SlideLayoutPart>().SlideLayout = (P.SlideLayout)layout.CloneNode(true);
+                slide.Slide = new P.Slide(new P.CommonSlideData(new P.ShapeTree(shape)));
                 ids.Append(new P.SlideId { Id = (uint)(256 + ids.Count()), RelationshipId = part.GetIdOfPart(slide) });
             }
         }
@@ -68,8 +72,9 @@ public class ImportTests
         using var pdf = UglyToad.PdfPig.PdfDocument.Open(target);
         var page = pdf.GetPage(1);
         Assert.Equal((720, 405), (Math.Round(page.Width), Math.Round(page.Height)));
-        // The shape sits one inch from the slide's left edge, its text inside a 0.1 inch inset.
+        // Text starts 0.1 inch inside its shape's box.
         Assert.Equal(79.2, page.GetWords().First().BoundingBox.Left, 0);
+        Assert.Equal(151.2, pdf.GetPage(2).GetWords().First().BoundingBox.Left, 0);
     }
 
     [Fact]
@@ -276,6 +281,11 @@ public class ImportTests
         using var writer = new StreamWriter(zip.CreateEntry(name, level).Open());
         writer.Write(text);
     }
+
+    private static P.Shape TextShape(P.PlaceholderShape placeholder, P.ShapeProperties properties, string text) =>
+        new(new P.NonVisualShapeProperties(new P.NonVisualDrawingProperties { Id = 2, Name = "Text" }, new P.NonVisualShapeDrawingProperties(), placeholder == null ? new P.ApplicationNonVisualDrawingProperties() : new P.ApplicationNonVisualDrawingProperties(placeholder)),
+            properties,
+            new P.TextBody(new A.BodyProperties(), new A.Paragraph(new A.Run(new A.RunProperties { FontSize = 2400 }, new A.Text(text)))));
 
     private static S.Cell Cell(string reference, string value, S.CellValues? type, uint style = 0)
     {

@@ -4,6 +4,7 @@
 using System.Globalization;
 using System.IO.Compression;
 using System.Numerics;
+using System.Xml;
 using System.Xml.Linq;
 using PdfSharp.Drawing;
 using UglyToad.PdfPig.Content;
@@ -92,6 +93,12 @@ namespace Aspose.Pdf
                 {
                     continue;
                 }
+                // Characters XML cannot hold (such as control codes from unmapped glyphs) are left out.
+                var text = new string(word.Text.Where(c => XmlConvert.IsXmlChar(c) || char.IsSurrogate(c)).ToArray());
+                if (text.Trim().Length == 0)
+                {
+                    continue;
+                }
                 var (red, green, blue) = letters[0].Color?.ToRGBValues() ?? (0d, 0d, 0d);
                 var fill = invisible ? "#00000000" : $"#FF{(int)Math.Round(red * 255):X2}{(int)Math.Round(green * 255):X2}{(int)Math.Round(blue * 255):X2}";
                 var glyphs = new XElement(Xps + "Glyphs",
@@ -100,12 +107,12 @@ namespace Aspose.Pdf
                     new XAttribute("FontRenderingEmSize", Format(size * UnitsPerPoint)),
                     new XAttribute("OriginX", Format((letters[0].StartBaseLine.X - box.Left) * UnitsPerPoint)),
                     new XAttribute("OriginY", Format((box.Top - letters[0].StartBaseLine.Y) * UnitsPerPoint)),
-                    new XAttribute("UnicodeString", word.Text.StartsWith('{') ? "{}" + word.Text : word.Text));
+                    new XAttribute("UnicodeString", text.StartsWith('{') ? "{}" + text : text));
 
                 // With one letter to a character, each advance is the distance to the next letter
                 // in hundredths of the em size, so the word keeps the PDF's width.
                 var advances = letters.Zip(letters.Skip(1), (letter, next) => (next.StartBaseLine.X - letter.StartBaseLine.X) / size * 100).ToList();
-                if (word.Text.Length == letters.Count && advances.Count > 0 && advances.All(advance => advance > 0))
+                if (text.Length == letters.Count && advances.Count > 0 && advances.All(advance => advance > 0))
                 {
                     glyphs.Add(new XAttribute("Indices", string.Join(";", advances.Select(advance => "," + Format(advance)))));
                 }

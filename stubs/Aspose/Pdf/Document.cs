@@ -236,7 +236,7 @@ namespace Aspose.Pdf
 namespace Aspose.Pdf.Text
 {
     /// <summary>Named by PDFOfficeBack's using aliases only.</summary>
-    public sealed class Font
+    public sealed partial class Font
     {
     }
 }

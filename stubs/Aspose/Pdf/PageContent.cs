@@ -212,7 +212,7 @@ namespace Aspose.Pdf
             }
             foreach (var value in new[] { subtype, type })
             {
-                if (!string.IsNullOrEmpty(value) && Enum.TryParse<Artifact.ArtifactSubtype>(value, out var parsed))
+                if (!string.IsNullOrEmpty(value) && char.IsLetter(value[0]) && Enum.TryParse<Artifact.ArtifactSubtype>(value, out var parsed))
                 {
                     return parsed;
                 }

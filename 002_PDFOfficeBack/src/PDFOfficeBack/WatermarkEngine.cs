@@ -21,9 +21,6 @@ namespace PDFOfficeBack
         /// <summary>Pixels per inch of a preview image.</summary>
         private const int PreviewResolution = 72;
 
-        /// <summary>More marks than this on one page means the spacing or the mark is far too small.</summary>
-        private const int MaxTilesPerPage = 1000;
-
         private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
 
         /// <summary>The settings file as WatermarkSettings; fields it omits keep their defaults.</summary>
@@ -148,18 +145,6 @@ namespace PDFOfficeBack
                     "tile" => true,
                     _ => throw new ArgumentException($"Unknown watermark placement \"{settings.Placement}\"; expected \"center\" or \"tile\"."),
                 };
-                if (!(settings.Transparency >= 0 && settings.Transparency <= 100))
-                {
-                    throw new ArgumentException($"Watermark transparency {settings.Transparency} is outside 0 to 100.");
-                }
-                if (!double.IsFinite(settings.Angle))
-                {
-                    throw new ArgumentException("The watermark angle is not a number.");
-                }
-                if (tile && !(settings.Spacing >= 0 && double.IsFinite(settings.Spacing)))
-                {
-                    throw new ArgumentException($"Watermark spacing {settings.Spacing} is below 0.");
-                }
                 opacity = 1 - settings.Transparency / 100;
 
                 if (settings.Kind == "image")
@@ -172,14 +157,6 @@ namespace PDFOfficeBack
                 }
                 else if (settings.Kind == "text")
                 {
-                    if (string.IsNullOrEmpty(settings.Text))
-                    {
-                        throw new ArgumentException("The watermark text is empty.");
-                    }
-                    if (!(settings.FontSize > 0 && double.IsFinite(settings.FontSize)))
-                    {
-                        throw new ArgumentException($"Watermark font size {settings.FontSize} is not above 0.");
-                    }
                     if (string.IsNullOrEmpty(settings.FontPath) || !File.Exists(settings.FontPath))
                     {
                         throw new FileNotFoundException($"The watermark font \"{settings.FontPath}\" does not exist.", settings.FontPath);
@@ -234,10 +211,6 @@ namespace PDFOfficeBack
                 double stepX = extentX + settings.Spacing, stepY = extentY + settings.Spacing;
                 int columns = (int)Math.Ceiling((page.Width + extentX) / 2 / stepX);
                 int rows = (int)Math.Ceiling((page.Height + extentY) / 2 / stepY);
-                if ((2L * columns + 1) * (2L * rows + 1) > MaxTilesPerPage)
-                {
-                    throw new ArgumentException($"Tiling would put more than {MaxTilesPerPage} watermarks on a page; raise the spacing.");
-                }
                 for (int row = -rows; row <= rows; row++)
                 {
                     for (int column = -columns; column <= columns; column++)

@@ -48,14 +48,8 @@ namespace Aspose.Pdf
 
         public void Save(string outputFileName, SaveFormat format)
         {
-            switch (format)
-            {
-                case SaveFormat.Html:
-                    HtmlExport.Save(this, outputFileName);
-                    break;
-                default:
-                    throw new NotSupportedException($"Saving as {format} is not supported.");
-            }
+            // Html is the one format PDFOfficeBack saves by name.
+            HtmlExport.Save(this, outputFileName);
         }
 
         /// <summary>The document as it stands now, written as PDF bytes; the document stays open for more edits.</summary>
@@ -228,7 +222,6 @@ namespace Aspose.Pdf
 
     public enum SaveFormat
     {
-        Pdf,
         Html,
     }
 

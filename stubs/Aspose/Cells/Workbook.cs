@@ -3,7 +3,6 @@
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
-using System.Xml;
 
 namespace Aspose.Cells
 {
@@ -92,7 +91,7 @@ namespace Aspose.Cells
                 foreach (var item in row)
                 {
                     // Characters XML cannot hold (control characters some PDFs' text brings) are left out.
-                    var text = new string(item.Value.StringValue.Where(XmlConvert.IsXmlChar).ToArray());
+                    var text = Aspose.Pdf.TextLayout.Clean(item.Value.StringValue);
                     xmlRow.Append(new DocumentFormat.OpenXml.Spreadsheet.Cell
                     {
                         CellReference = ColumnName(item.Key.Column) + (row.Key + 1),

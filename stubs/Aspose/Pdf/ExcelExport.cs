@@ -1,30 +1,32 @@
-// Part of the Aspose stand-in: writes a PDF's text as an Excel workbook (DocumentFormat.OpenXml),
-// for ExcelSaveOptions. Each text line is a row; its words split into cells at wide gaps.
-using DocumentFormat.OpenXml.Packaging;
-using S = DocumentFormat.OpenXml.Spreadsheet;
-
+// Part of the Aspose stand-in: writes a PDF's text as an Excel workbook, for ExcelSaveOptions,
+// through the Cells stand-in's workbook. Each text line is a row; its words split into cells at
+// wide gaps.
 namespace Aspose.Pdf
 {
     internal static class ExcelExport
     {
         public static void Save(List<PdfPageText> pages, bool oneWorksheet, string outputFileName)
         {
-            using var package = SpreadsheetDocument.Create(outputFileName, DocumentFormat.OpenXml.SpreadsheetDocumentType.Workbook);
-            var workbookPart = package.AddWorkbookPart();
-            var sheets = new S.Sheets();
-            workbookPart.Workbook = new S.Workbook(sheets);
-
             var groups = oneWorksheet
                 ? new List<(string Name, List<PdfPageText> Pages)> { ("Sheet1", pages) }
                 : pages.Select((page, index) => ($"Page {index + 1}", new List<PdfPageText> { page })).ToList();
-            uint sheetId = 1;
-            foreach (var (name, group) in groups)
+            using var workbook = new Aspose.Cells.Workbook();
+            for (int index = 0; index < groups.Count; index++)
             {
+                var (name, group) = groups[index];
+                // A new workbook already holds one sheet, which takes the first group.
+                var worksheet = index == 0 ? workbook.Worksheets[0] : workbook.Worksheets.Add(name);
+                worksheet.Name = name;
                 var rows = group.SelectMany(page => page.Lines).Select(Cells).ToList();
-                var worksheetPart = workbookPart.AddNewPart<WorksheetPart>();
-                worksheetPart.Worksheet = new S.Worksheet(new S.SheetData(rows.Select((cells, index) => Row(index + 1, cells))));
-                sheets.Append(new S.Sheet { Name = name, SheetId = sheetId++, Id = workbookPart.GetIdOfPart(worksheetPart) });
+                for (int row = 0; row < rows.Count; row++)
+                {
+                    for (int column = 0; column < rows[row].Count; column++)
+                    {
+                        worksheet.Cells[row, column].PutValue(rows[row][column], false);
+                    }
+                }
             }
+            workbook.Save(outputFileName, Aspose.Cells.SaveFormat.Xlsx);
         }
 
         /// <summary>
@@ -44,27 +46,7 @@ namespace Aspose.Pdf
                 }
                 cells[^1].Add(word);
             }
-            return cells.Select(cell => TextLayout.Clean(string.Join(" ", cell.Select(word => word.Text)))).ToList();
-        }
-
-        private static S.Row Row(int number, List<string> cells) =>
-            new S.Row(cells.Select((text, column) => new S.Cell
-            {
-                CellReference = ColumnName(column) + number,
-                DataType = S.CellValues.InlineString,
-                InlineString = new S.InlineString(new S.Text(text)),
-            }))
-            { RowIndex = (uint)number };
-
-        /// <summary>A, B, ..., Z, AA, AB, ... for columns counted from 0.</summary>
-        private static string ColumnName(int column)
-        {
-            var name = "";
-            for (column++; column > 0; column = (column - 1) / 26)
-            {
-                name = (char)('A' + (column - 1) % 26) + name;
-            }
-            return name;
+            return cells.Select(cell => string.Join(" ", cell.Select(word => word.Text))).ToList();
         }
     }
 }

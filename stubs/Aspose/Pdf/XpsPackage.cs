@@ -4,7 +4,6 @@
 using System.Globalization;
 using System.IO.Compression;
 using System.Numerics;
-using System.Xml;
 using System.Xml.Linq;
 using PdfSharp.Drawing;
 using UglyToad.PdfPig.Content;
@@ -94,7 +93,7 @@ namespace Aspose.Pdf
                     continue;
                 }
                 // Characters XML cannot hold (such as control codes from unmapped glyphs) are left out.
-                var text = new string(word.Text.Where(c => XmlConvert.IsXmlChar(c) || char.IsSurrogate(c)).ToArray());
+                var text = TextLayout.Clean(word.Text);
                 if (text.Trim().Length == 0)
                 {
                     continue;

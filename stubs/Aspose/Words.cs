@@ -95,9 +95,9 @@ namespace Aspose.Words
             var heading = style.StartsWith("Heading", StringComparison.OrdinalIgnoreCase) || style == "Title";
             var size = style == "Title" ? 26 : style == "Heading1" ? 18 : style == "Heading2" ? 15 : heading ? 13 : BodySize;
             var runs = paragraph.Descendants<W.Run>().Where(run => run.Elements<W.Text>().Any()).ToList();
-            var runSizes = runs.Select(run => run.RunProperties?.FontSize?.Val?.Value)
-                .Where(value => double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _))
-                .Select(value => double.Parse(value, System.Globalization.CultureInfo.InvariantCulture) / 2)
+            var runSizes = runs
+                .Select(run => double.TryParse(run.RunProperties?.FontSize?.Val?.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var halfPoints) ? halfPoints / 2 : (double?)null)
+                .OfType<double>()
                 .ToList();
             if (runSizes.Count > 0)
             {

@@ -92,7 +92,7 @@ namespace Aspose.Pdf
             {
                 return;
             }
-            var stillUsed = Tokenize(rest).Where(token => token.Kind == TokenKind.Name).Select(token => Text(rest, token)).ToHashSet();
+            var stillUsed = Names(rest).ToHashSet();
             var resources = page.Elements.GetDictionary("/Resources");
             foreach (var (category, name) in UsedResources(cut))
             {
@@ -132,6 +132,10 @@ namespace Aspose.Pdf
                 firstOperand = null;
             }
         }
+
+        /// <summary>Every name (such as a resource name) the content mentions.</summary>
+        public static IEnumerable<string> Names(byte[] content) =>
+            Tokenize(content).Where(token => token.Kind == TokenKind.Name).Select(token => Text(content, token));
 
         public static string Text(byte[] content, Token token) =>
             Encoding.Latin1.GetString(content, token.Start, token.End - token.Start);

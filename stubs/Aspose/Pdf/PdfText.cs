@@ -1,11 +1,8 @@
 // Part of the Aspose stand-in: reads the text of a document's pages with positions (PdfPig), as
 // lines from top to bottom and words from left to right, for the converters that write text out.
-using UglyToad.PdfPig.Content;
-using UglyToad.PdfPig.Core;
-
 namespace Aspose.Pdf
 {
-    internal sealed record PdfWord(string Text, double Left, double Bottom, double Right, double Top, double FontSize, bool Invisible);
+    internal sealed record PdfWord(string Text, double Left, double Bottom, double Right, double Top, double FontSize);
 
     internal sealed record PdfLine(IReadOnlyList<PdfWord> Words)
     {
@@ -44,8 +41,7 @@ namespace Aspose.Pdf
                     word.BoundingBox.Bottom,
                     word.BoundingBox.Right,
                     word.BoundingBox.Top,
-                    word.Letters.Count > 0 ? word.Letters.Max(letter => letter.PointSize) : 0,
-                    word.Letters.All(letter => letter.RenderingMode == TextRenderingMode.Neither)))
+                    word.Letters.Count > 0 ? word.Letters.Max(letter => letter.PointSize) : 0))
                 .ToList();
 
             // Words whose vertical centres lie within half a line height of a line's first word

@@ -41,6 +41,19 @@ public class ProgramTests
         Assert.Equal(new[] { "Page 3", "Page 4", "Page 5" }, TestFiles.PageTexts(target));
     }
 
+    [Fact]
+    public void SelectPageFromPdfDocumentKeepsFromTheStartPageToTheLastForAnEndOfMinusOne()
+    {
+        var folder = TestFiles.NewFolder();
+        using var document = new Document(TestFiles.NumberedPdf(folder, 10), "");
+
+        Program.SelectPageFromPdfDocument(document, 8, -1);
+        var target = Path.Combine(folder, "selected.pdf");
+        document.Save(target);
+
+        Assert.Equal(new[] { "Page 8", "Page 9", "Page 10" }, TestFiles.PageTexts(target));
+    }
+
     [Theory]
     [InlineData(1, -1)]
     [InlineData(0, 3)]

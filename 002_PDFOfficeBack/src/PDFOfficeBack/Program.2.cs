@@ -44,8 +44,12 @@ namespace PDFOfficeBack
         /// <param name="nEndIndex"></param>
         public static void SelectPageFromPdfDocument(Document document, int nStartIndex, int nEndIndex)
         {
-            // An out-of-range or reversed range leaves the document untouched. An end index of -1
-            // from Main fails this test, so all pages are kept.
+            // An end index of -1 from Main means through the last page. An out-of-range or
+            // reversed range leaves the document untouched.
+            if (nEndIndex == -1)
+            {
+                nEndIndex = document.Pages.Count;
+            }
             if (nStartIndex < 1 || nStartIndex > document.Pages.Count || nEndIndex < 1 || nEndIndex > document.Pages.Count || nStartIndex > nEndIndex)
             {
                 return;
@@ -336,7 +340,7 @@ namespace PDFOfficeBack
         /// </summary>
         public static void resize_image(Image image, int width, int height, String full_path)
         {
-            var destImage = new Bitmap(width, height);
+            using var destImage = new Bitmap(width, height);
             using (var graphics = Graphics.FromImage(destImage))
             {
                 graphics.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighSpeed;
@@ -425,9 +429,10 @@ namespace PDFOfficeBack
             }
             double nOpacity = iOpacity / (double)100;
             Document document = new Document(srcFile, "");
-            Image image = Image.FromFile(watermark_file);
+            using Image image = Image.FromFile(watermark_file);
             int water_width = image.Width;
             int water_height = image.Height;
+            var tmpImageNames = new System.Collections.Generic.List<string>();
 
             //第一页开始
             for (int i = 1; i <= document.Pages.Count; i++)
@@ -450,6 +455,7 @@ namespace PDFOfficeBack
                         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                         GetMD5(targetFilePath + DateTime.Now.ToFileTimeUtc().ToString()));
                     resize_image(image, result_width, result_height, tmpImageName);
+                    tmpImageNames.Add(tmpImageName);
                     //用于文档和章节的水印
                     WatermarkArtifact img = new WatermarkArtifact();
                     img.SetImage(tmpImageName);
@@ -483,6 +489,7 @@ namespace PDFOfficeBack
 
 
             document.Save(targetFilePath);
+            tmpImageNames.ForEach(File.Delete);
         }
 
         /// <summary>
@@ -514,6 +521,7 @@ namespace PDFOfficeBack
             options.RemoveUnusedObjects = true;
             //删除未使用的流
             options.RemoveUnusedStreams = true;
+            doc.OptimizeResources(options);
 
             //保存输出
             doc.Save(targetFilePath);
@@ -612,7 +620,7 @@ namespace PDFOfficeBack
                 {
                     int nStartIndex = 1;
                     // -1 means no end was given. It skips the range check below and makes
-                    // SelectPageFromPdfDocument keep every page.
+                    // SelectPageFromPdfDocument keep every page from the start page on.
                     int nEndIndex = -1;
 
 

@@ -44,9 +44,12 @@ namespace PDFOfficeBack
 
         public static void SelectPageFromPdfDocument(Document document, int nStartIndex, int nEndIndex)
         {
-            // An invalid range returns without touching the document, so the whole file is
-            // converted. The default end index of -1 from Main always lands here, and a range of 1
-            // to -1 keeps every page.
+            // An end index of -1, Main's default, means through the last page. An invalid range
+            // returns without touching the document, so the whole file is converted.
+            if (nEndIndex == -1)
+            {
+                nEndIndex = document.Pages.Count;
+            }
             if (nStartIndex < 1 || nStartIndex > document.Pages.Count || nEndIndex < 1 || nEndIndex > document.Pages.Count || nStartIndex > nEndIndex)
             {
                 return;
@@ -269,7 +272,7 @@ namespace PDFOfficeBack
 
         public static void resize_image(System.Drawing.Image image, int width, int height, string full_path)
         {
-            var destImage = new Bitmap(width, height);
+            using var destImage = new Bitmap(width, height);
 
             using (var graphics = Graphics.FromImage(destImage))
             {
@@ -347,9 +350,10 @@ namespace PDFOfficeBack
 
             Document document = new Document(srcFile, "");
 
-            System.Drawing.Image image = System.Drawing.Image.FromFile(watermark_file);
+            using System.Drawing.Image image = System.Drawing.Image.FromFile(watermark_file);
             int image_width = image.Width;
             int image_height = image.Height;
+            var tempfiles = new System.Collections.Generic.List<string>();
 
             for (int pageCount = 1; pageCount <= document.Pages.Count; pageCount++)
             {
@@ -365,10 +369,12 @@ namespace PDFOfficeBack
                     int result_width = 0, result_height = 0;
                     calc_size(image_width, image_height, pdf_width, pdf_height, ref result_width, ref result_height);
                     // The name hashes the target path plus the current UTC file time, so runs that
-                    // overlap or repeat write to different temporary files.
+                    // overlap or repeat write to different temporary files. They are deleted once
+                    // the document is saved.
                     string tempfile = string.Format("{0}\\CalriTraWaterMark{1}.png", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), GetMD5(targetFilePath + DateTime.Now.ToFileTimeUtc().ToString()));
 
                     resize_image(image, result_width, result_height, tempfile);
+                    tempfiles.Add(tempfile);
                     WatermarkArtifact artifact = new WatermarkArtifact();
                     artifact.SetImage(tempfile);
                     artifact.Opacity = innerOpacity;
@@ -394,6 +400,7 @@ namespace PDFOfficeBack
                 }
             }
             document.Save(targetFilePath);
+            tempfiles.ForEach(File.Delete);
         }
 
         public static void RemoveMaskFromPDFDocument(String srcFile, String targetFilePath)

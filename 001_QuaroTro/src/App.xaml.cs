@@ -80,7 +80,7 @@ namespace QuaroTro
                     var apiName = "stat/QuaroTro";
                         
 
-                    var client = new HttpClient();
+                    using var client = new HttpClient();
                     client.BaseAddress = new Uri(url);
 
                     string? jsonString = JsonSerializer.Serialize(new { version = version, action = action, machineid = machineid, os = os, country = country, des = des });
@@ -166,23 +166,16 @@ namespace QuaroTro
         /// </summary>
         public string GetMachineID()
         {
-            RegistryKey? software = Registry.CurrentUser.OpenSubKey("Software", true);
-            if (software == null )
-            {
-                software = Registry.CurrentUser.CreateSubKey("Software");
-            }
-            RegistryKey? calritra = software.OpenSubKey(AppName, true);
-            if (calritra == null)
-            {
-                calritra = software.CreateSubKey(AppName);
-            }
+            // Each key opened or created here is released when the method returns.
+            using RegistryKey software = Registry.CurrentUser.OpenSubKey("Software", true) ?? Registry.CurrentUser.CreateSubKey("Software");
+            using RegistryKey calritra = software.OpenSubKey(AppName, true) ?? software.CreateSubKey(AppName);
 
-            RegistryKey? MachineID = calritra.OpenSubKey("MachineID", true);
+            using RegistryKey? MachineID = calritra.OpenSubKey("MachineID", true);
             if ( MachineID == null )
             {
-                MachineID = calritra.CreateSubKey("MachineID");
+                using RegistryKey created = calritra.CreateSubKey("MachineID");
                 var machineid = Guid.NewGuid().ToString();
-                MachineID.SetValue(null, machineid);
+                created.SetValue(null, machineid);
                 
                 return machineid;
             }

@@ -217,14 +217,14 @@ internal static class FileListInputHelper
         var nextPageNumber = 1;
         foreach (var item in items)
         {
-            nextPageNumber += item.PageCount;
+            nextPageNumber += Math.Max(item.PageCount, 0);
         }
 
         foreach (var file in files)
         {
             var item = createItem(file, nextPageNumber);
             items.Add(item);
-            nextPageNumber += file.PageCount;
+            nextPageNumber += Math.Max(file.PageCount, 0);
         }
     }
 

@@ -27,7 +27,8 @@ namespace QuaroTro
     // 自定义ListViewItem实现    
     class MouseUpListViewItem : ListViewItem
     {
-        private bool is_ctrl_pressed;
+        // Shared by all rows: the row pressed sets it, and the rows the drag enters read it.
+        private static bool is_ctrl_pressed;
         /// <summary>
         /// Selection handling is moved to button release by calling the base press handler here, so
         /// a press on an already selected row keeps the multi-selection intact for dragging.
@@ -145,7 +146,7 @@ namespace QuaroTro
             // its row container, which maps back to the bound FileItem.
             FileItem? aFileItem= (FileItem?)FileList.ItemContainerGenerator.ItemFromContainer(aListViewItem);
             if (aFileItem == null) return;
-            Process.Start("explorer.exe", aFileItem.FileName);
+            Process.Start("explorer.exe", "\"" + aFileItem.FileName + "\"");
         }
         private void FileLocation(object sender, RoutedEventArgs e)
         {
@@ -172,7 +173,7 @@ namespace QuaroTro
             foreach (FileItem aitem in items)
             {
                 aitem.PageIndex=page_index;
-                page_index += aitem.PageCount;
+                page_index += Math.Max(aitem.PageCount, 0);
             }
 
             FileList.Items.Refresh();
@@ -207,7 +208,7 @@ namespace QuaroTro
                 int page_index = 1;
                 foreach (FileItem aitem in items)
                 {
-                    page_index += aitem.PageCount;
+                    page_index += Math.Max(aitem.PageCount, 0);
                 }
                 foreach (string fileName in input_file_list)
                 {
@@ -221,7 +222,7 @@ namespace QuaroTro
                         PageCount = page_count,
                         PageIndex = page_index
                     };
-                    page_index+= page_count;
+                    page_index+= Math.Max(page_count, 0);
                     aItem.UpdateDateTime = File.GetLastWriteTime(fileName);
                     items.Add(aItem);
                 }
@@ -238,7 +239,7 @@ namespace QuaroTro
                 int page_index = 1;
                 foreach (FileItem aitem in items)
                 {
-                    page_index += aitem.PageCount;
+                    page_index += Math.Max(aitem.PageCount, 0);
                 }
                 string[] selectedFolders = aOpenFolderDialog.FolderNames;
                 foreach (string folder in selectedFolders)
@@ -356,9 +357,9 @@ namespace QuaroTro
                     // rather than stack: a.pdf, then a1.pdf, then a2.pdf.
                     int find_index = 1;
                     // A name is taken if it is already on disk or was given to an earlier item in
-                    // this batch. Only slots 0..index-1 are searched, since later slots are still
-                    // null.
-                    while (Path.Exists(targetfile) || Array.IndexOf(obj_file_list, targetfile, 0, index) >= 0)
+                    // this batch, whatever its letter case. Only slots 0..index-1 are searched,
+                    // since later slots are still null.
+                    while (Path.Exists(targetfile) || obj_file_list.Take(index).Contains(targetfile, StringComparer.OrdinalIgnoreCase))
                     {
                         string was_file = Path.GetFileNameWithoutExtension(item.FileName);
                         was_file += find_index.ToString();
@@ -375,7 +376,10 @@ namespace QuaroTro
                 aWaiting.theAction = () =>
                 {
                     int error = 0;
-                    PdfiumExtendLib.images_to_pdfs(src_file_list, (uint)items.Count, obj_file_list, 1, 0, true, ref error);
+                    if (PdfiumExtendLib.images_to_pdfs(src_file_list, (uint)items.Count, obj_file_list, 1, 0, true, ref error) != 0)
+                    {
+                        throw new IOException(LocalizationManager.GetString("Common_OperationFailed"));
+                    }
                 };
                 aWaiting.ShowDialog();
                 if (aWaiting.Message != "")

@@ -34,7 +34,8 @@ namespace QuaroTro
     /// </summary>
     internal class MouseUpListViewItem : ListViewItem
     {
-        private bool is_ctrl_pressed = false;
+        // Shared by all rows: the row pressed sets it, and the rows the drag enters read it.
+        private static bool is_ctrl_pressed = false;
         /// <summary>
         /// The press handler below does not call the base, so no selection happens on press.
         /// Passing the release on to the base press logic makes the click select on release.
@@ -147,7 +148,7 @@ namespace QuaroTro
             }
             if (((ItemsControl)FileList).ItemContainerGenerator.ItemFromContainer(listViewItem) is FileItem fileItem)
             {
-                System.Diagnostics.Process.Start("explorer.exe", fileItem.FileName);
+                System.Diagnostics.Process.Start("explorer.exe", "\"" + fileItem.FileName + "\"");
             }
         }
 
@@ -183,7 +184,7 @@ namespace QuaroTro
                 foreach (FileItem item in items)
                 {
                     item.PageIndex = pageIndex;
-                    pageIndex += item.PageCount;
+                    pageIndex += Math.Max(item.PageCount, 0);
                 }
                 ((ItemsControl)FileList).Items.Refresh();
                 OnPropertyChanged(null);
@@ -217,7 +218,7 @@ namespace QuaroTro
                 int pageIndex = 1;
                 foreach (FileItem item2 in items)
                 {
-                    pageIndex += item2.PageCount;
+                    pageIndex += Math.Max(item2.PageCount, 0);
                 }
                 string[] array2 = array;
                 foreach (string text in array2)
@@ -230,7 +231,7 @@ namespace QuaroTro
                         PageCount = num,
                         PageIndex = pageIndex
                     };
-                    pageIndex += num;
+                    pageIndex += Math.Max(num, 0);
                     fileItem.UpdateDateTime = File.GetLastWriteTime(text);
                     items.Add(fileItem);
                 }
@@ -250,7 +251,7 @@ namespace QuaroTro
                 int pageIndex = 1;
                 foreach (FileItem item3 in items)
                 {
-                    pageIndex += item3.PageCount;
+                    pageIndex += Math.Max(item3.PageCount, 0);
                 }
                 string[] folderNames = openFolderDialog.FolderNames;
                 foreach (string path in folderNames)
@@ -377,9 +378,10 @@ namespace QuaroTro
                 text2 += ".pdf";
                 // Existing files are never overwritten. If "photo.pdf" exists, "photo1.pdf" is
                 // tried, then "photo2.pdf", and so on. A name given to an earlier file of this batch
-                // counts as taken too, so "a.jpg" and "a.png" don't both become "a.pdf".
+                // counts as taken too, whatever its letter case, so "a.jpg" and "A.png" don't both
+                // become "a.pdf".
                 int num2 = 1;
-                while (Path.Exists(text2) || Array.IndexOf(objFileList, text2, 0, num) >= 0)
+                while (Path.Exists(text2) || objFileList.Take(num).Contains(text2, StringComparer.OrdinalIgnoreCase))
                 {
 
                     string text3 = Path.GetFileNameWithoutExtension(srcFile.FileName);
@@ -397,6 +399,11 @@ namespace QuaroTro
                 int objLength = 0;
                 int num3 = PdfiumExtendLib.images_to_pdfs(srcFileList, (uint)items.Count, objFileList, 1u, 0,
                     true, ref objLength);
+                // A failure code becomes the dialog's Message through the exception.
+                if (num3 != 0)
+                {
+                    throw new IOException(LocalizationManager.GetString("Common_OperationFailed"));
+                }
             };
             waiting.ShowDialog();
             // After the dialog closes, a non-empty Message is treated as failure. The error is

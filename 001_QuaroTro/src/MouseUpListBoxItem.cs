@@ -5,7 +5,8 @@ namespace QuaroTro
 {
     internal class MouseUpListBoxItem : ListBoxItem
     {
-        bool is_ctrl_pressed = false;
+        // Shared by all items: the item pressed sets it, and the items the drag enters read it.
+        static bool is_ctrl_pressed = false;
 
         /// <summary>
         /// Forwarding the release to the base press handler makes click selection happen on

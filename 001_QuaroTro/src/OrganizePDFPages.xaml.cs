@@ -155,6 +155,12 @@ namespace QuaroTro
                         tb.Source = src;
                         break;
                     }
+                default:
+                    {
+                        // 0 or above 8 is no EXIF orientation, so the image is kept as it is.
+                        tb.Source = src;
+                        break;
+                    }
             }
 
             tb.EndInit();
@@ -200,7 +206,8 @@ namespace QuaroTro
 
                 var frame = bitmap_decorder.Frames[_page_in_file_index];
                 BitmapMetadata metadata = (BitmapMetadata)frame.Metadata;
-                bool isJpg = metadata.Format == "jpg";
+                // Formats such as BMP expose no metadata, and are no JPEG.
+                bool isJpg = metadata?.Format == "jpg";
                 if (isJpg)
                 {
                     // EXIF tag 274 is the orientation; a missing tag keeps the default 1.

@@ -78,7 +78,7 @@ namespace QuaroTro
             {
                 return;
             }
-            Process.Start("explorer.exe", f.FileName);
+            Process.Start("explorer.exe", "\"" + f.FileName + "\"");
         }
         void FileLocation(object sender, RoutedEventArgs e)
         {
@@ -117,7 +117,7 @@ namespace QuaroTro
             foreach (FileItem fi in items)
             {
                 fi.PageIndex = start_index;
-                start_index += fi.PageCount;
+                start_index += Math.Max(fi.PageCount, 0);
             }
             // items is a plain List, so the view must be refreshed by hand after any change.
             FileList.Items.Refresh();
@@ -152,7 +152,7 @@ namespace QuaroTro
                 int start_index = 1;
                 foreach (FileItem fileItem in items)
                 {
-                    start_index += fileItem.PageCount;
+                    start_index += Math.Max(fileItem.PageCount, 0);
                 }
                 foreach (string fileName in fileNames)
                 {
@@ -165,7 +165,7 @@ namespace QuaroTro
                         PageCount = pageCount,
                         PageIndex = start_index
                     };
-                    start_index += pageCount;
+                    start_index += Math.Max(pageCount, 0);
                     fi.UpdateDateTime = System.IO.File.GetLastWriteTime(fileName);
                     items.Add(fi);
                 }
@@ -189,7 +189,7 @@ namespace QuaroTro
                 int start_index = 1;
                 foreach (FileItem fi in items)
                 {
-                    start_index += fi.PageCount;
+                    start_index += Math.Max(fi.PageCount, 0);
                 }
 
                 string[] foldNames = openFileDialog.FolderNames;
@@ -378,7 +378,10 @@ namespace QuaroTro
                             return;
                         }
 
-                        int si = int.Parse(s);
+                        if (!int.TryParse(s, out int si))
+                        {
+                            return;
+                        }
                         if (si <= last)
                         {
                             return;
@@ -445,6 +448,11 @@ namespace QuaroTro
                         okfinalPathName = subPathName;
                         int error_page = 0;
                         int ret = PdfiumExtendLib.pdf_split(item.FileName, null, 0, uint.MaxValue, spotsArray, (uint)(count), subPathName, ref error_page);
+                        // A failure code ends the run, with the file's name in the message.
+                        if (ret != 0)
+                        {
+                            throw new IOException(item.FileName + "\n" + LocalizationManager.GetString("Common_OperationFailed"));
+                        }
                     }
                     else
                     {
@@ -458,6 +466,10 @@ namespace QuaroTro
                         okfinalPathName = subPathName;
                         int error_page = 0;
                         int ret = PdfiumExtendLib.pdf_split_fix(item.FileName, null, 0, uint.MaxValue, (uint)SplitByPage, subPathName, ref error_page);
+                        if (ret != 0)
+                        {
+                            throw new IOException(item.FileName + "\n" + LocalizationManager.GetString("Common_OperationFailed"));
+                        }
                     }
                 }
             };

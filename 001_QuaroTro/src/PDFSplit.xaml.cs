@@ -85,7 +85,7 @@ namespace QuaroTro
             if (fi == null) return;
             // Starting explorer.exe with a file path opens that file in its associated
             // application.
-            Process.Start("explorer.exe", fi.FileName);
+            Process.Start("explorer.exe", "\"" + fi.FileName + "\"");
         }
         private void FileLocation(object sender, RoutedEventArgs e)
         {
@@ -113,7 +113,7 @@ namespace QuaroTro
             foreach (var item in this.items)
             {
                 item.PageIndex = n;
-                n += item.PageCount;
+                n += Math.Max(item.PageCount, 0);
             }
             FileList.Items.Refresh();
             // A null name tells WPF that every property changed, so isEnableConvertNow is re-read.
@@ -153,7 +153,7 @@ namespace QuaroTro
                 int index = 1;
                 foreach (var item in this.items)
                 {
-                    index += item.PageCount;
+                    index += Math.Max(item.PageCount, 0);
                 }
                 // 开始处理每一个添加进来的文件
                 foreach (var filename in filenames)
@@ -169,7 +169,7 @@ namespace QuaroTro
                         PageCount = page_count,
                         PageIndex = index
                     };
-                    index += page_count;
+                    index += Math.Max(page_count, 0);
 
                     item.UpdateDateTime = File.GetLastWriteTime(filename);
                     this.items.Add(item);
@@ -191,7 +191,7 @@ namespace QuaroTro
             int index = 1;
             foreach (var item in this.items)
             {
-                index += item.PageCount;
+                index += Math.Max(item.PageCount, 0);
             }
 
             // 再统计文件夹中一共有多少个文件
@@ -448,6 +448,11 @@ namespace QuaroTro
                             int u_split_count = 0;
                             int ret = PdfiumExtendLib.pdf_split(item.FileName, null,
                             0, uint.MaxValue, spotsArray, (uint)nAnyOverSpotNum, filename, ref u_split_count);
+                            // A failure code ends the run, with the file's name in the message.
+                            if (ret != 0)
+                            {
+                                throw new IOException(item.FileName + "\n" + LocalizationManager.GetString("Common_OperationFailed"));
+                            }
                         }
                     }
                     else
@@ -461,6 +466,10 @@ namespace QuaroTro
                             int u_split_count = 0;
                             int ret = PdfiumExtendLib.pdf_split_fix(item.FileName, null,
                                 0, uint.MaxValue, (uint)SplitByPage, filename, ref u_split_count);
+                            if (ret != 0)
+                            {
+                                throw new IOException(item.FileName + "\n" + LocalizationManager.GetString("Common_OperationFailed"));
+                            }
                         }
                     }
                 }

@@ -62,7 +62,7 @@ namespace QuaroTro
                 return;
             }
             string? file = pdfFile.FileName;
-            Process.Start("explorer.exe", file);
+            Process.Start("explorer.exe", "\"" + file + "\"");
         }
         void FileLocation(object sender, RoutedEventArgs e) {
             ListViewItem? item = FindAnchestor<ListViewItem?>((DependencyObject)e.OriginalSource);
@@ -94,7 +94,7 @@ namespace QuaroTro
             int pageIndexnew = 1;
             foreach (PdfFileItem i in items) {
                 i.PageIndex = pageIndexnew;
-                pageIndexnew += i.PageCount;
+                pageIndexnew += Math.Max(i.PageCount, 0);
             }
             // items is a plain List with no change notifications, so the view is refreshed by hand
             // after every change.
@@ -128,7 +128,7 @@ namespace QuaroTro
                 // loaded, the next file starts at 16.
                 int pageIndex = 1;
                 foreach (PdfFileItem item in items) {
-                    pageIndex += item.PageCount;
+                    pageIndex += Math.Max(item.PageCount, 0);
                 }
                 foreach (string file in files) {
                     // A page count of zero or less still adds the file, but the row is shown in
@@ -142,7 +142,7 @@ namespace QuaroTro
                         EndPage = pageCount,
                         StartPage = 1,
                     };
-                    pageIndex += pageCount;
+                    pageIndex += Math.Max(pageCount, 0);
                     fileItem.UpdateDateTime = File.GetLastWriteTime(file);
                     items.Add(fileItem);
                 }
@@ -158,7 +158,7 @@ namespace QuaroTro
             if (result == true) {
                 int pageIndex = 1;
                 foreach (PdfFileItem item in items) {
-                    pageIndex += item.PageCount;
+                    pageIndex += Math.Max(item.PageCount, 0);
                 }
                 string[] pathes = dialog.FolderNames;
                 foreach (string path in pathes) {
@@ -267,8 +267,8 @@ namespace QuaroTro
             return !Validation.GetHasError(obj) && LogicalTreeHelper.GetChildren(obj).OfType<DependencyObject>().All(IsValidOld);
         }
         /// <summary>
-        /// Blocks until the helper exits. Its exit code and output are not read, so a failed
-        /// conversion only shows up through the wait dialog's Message.
+        /// Blocks until the helper exits. A non-zero exit code throws, so a failed conversion
+        /// shows up through the wait dialog's Message.
         /// </summary>
         void callConsoleExe(string src, string obj,int startpage, int endpage) {
             ProcessStartInfo processStartInfo = new ProcessStartInfo();
@@ -290,8 +290,11 @@ namespace QuaroTro
             processStartInfo.UseShellExecute = false;
             processStartInfo.CreateNoWindow = true;
             processStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            Process m_process = Process.Start(processStartInfo)!;
+            using Process m_process = Process.Start(processStartInfo)!;
             m_process.WaitForExit();
+            if (m_process.ExitCode != 0) {
+                throw new IOException(src + "\n" + LocalizationManager.GetString("Backend_ConversionFailed"));
+            }
         }
         void DoConvert(object sender, RoutedEventArgs e) {
             // The folder is created before the empty-list check, so it exists even when nothing is
@@ -302,8 +305,10 @@ namespace QuaroTro
             }
             Waiting diag = UiHelpers.CreateWaitingDialog();
             string? finalPathName = null;
-            // Files are converted one after another inside the wait dialog's action. finalPathName
-            // is left holding the last target, and that is the one selected on success.
+            string? convertedPathName = null;
+            // Files are converted one after another inside the wait dialog's action.
+            // convertedPathName is left holding the last file written, and that is the one
+            // selected on success; none written is a failure.
             diag.theAction = () => {
                 foreach (PdfFileItem item in items) {
                     string outputPathname = OutputFolder;
@@ -333,7 +338,11 @@ namespace QuaroTro
                     }
                     if (endpage >= startpage) {
                         callConsoleExe(item.FileName, finalPathName, startpage, endpage);
+                        convertedPathName = finalPathName;
                     }
+                }
+                if (convertedPathName == null) {
+                    throw new IOException(LocalizationManager.GetString("Common_OperationFailed"));
                 }
             };
             diag.ShowDialog();
@@ -347,7 +356,7 @@ namespace QuaroTro
                 (System.Windows.Application.Current as App)?.do_stat("PDFToEPub", items.Count.ToString());
                 // This is an explorer "/select" argument, so the success dialog can show the last
                 // written file in its folder.
-                string argument = "/select, \"" + finalPathName + "\"";
+                string argument = "/select, \"" + convertedPathName + "\"";
                 SuccessInfo info = new SuccessInfo(argument);
                 info.ShowDialog();
             }

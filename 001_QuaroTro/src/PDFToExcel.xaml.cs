@@ -145,7 +145,7 @@ namespace QuaroTro
             {
                 return;
             }
-            Process.Start("explorer.exe", theItem.FileName);
+            Process.Start("explorer.exe", "\"" + theItem.FileName + "\"");
         }
 
         /// <summary>
@@ -194,7 +194,7 @@ namespace QuaroTro
             foreach (var item in items)
             {
                 item.PageIndex = cnt;
-                cnt += item.PageCount;
+                cnt += Math.Max(item.PageCount, 0);
             }
             FileList.Items.Refresh();
             // A null property name tells WPF that all bindings may have changed, which
@@ -242,7 +242,7 @@ namespace QuaroTro
                 int cnt = 1;
                 foreach (var item in items)
                 {
-                    cnt += item.PageCount;
+                    cnt += Math.Max(item.PageCount, 0);
                 }
                 foreach (var one in filenames)
                 {
@@ -258,7 +258,7 @@ namespace QuaroTro
                         EndPage = PageCount,
                         StartPage = 1
                     };
-                    cnt += PageCount;
+                    cnt += Math.Max(PageCount, 0);
                     theItem.UpdateDateTime = System.IO.File.GetLastWriteTime(one);
 
                     // Insert the item in right position
@@ -287,7 +287,7 @@ namespace QuaroTro
                 int cnt = 1;
                 foreach (var item in items)
                 {
-                    cnt += item.PageCount;
+                    cnt += Math.Max(item.PageCount, 0);
                 }
                 var dirs = dialog.FolderNames;
                 foreach (var dir in dirs)
@@ -502,8 +502,14 @@ namespace QuaroTro
             startInfo.CreateNoWindow = true;
             startInfo.WindowStyle = ProcessWindowStyle.Hidden;
             // This blocks until the converter process exits. It runs inside the waiting dialog's
-            // action, so files are converted one at a time in list order.
-            Process.Start(startInfo).WaitForExit();
+            // action, so files are converted one at a time in list order. A failed file ends the
+            // run.
+            using Process process = Process.Start(startInfo);
+            process.WaitForExit();
+            if (process.ExitCode != 0)
+            {
+                throw new IOException(src + "\n" + LocalizationManager.GetString("Backend_ConversionFailed"));
+            }
         }
 
         /// <summary>
@@ -586,8 +592,10 @@ namespace QuaroTro
 
             Waiting theDialog = UiHelpers.CreateWaitingDialog();
             // Each file overwrites this, so after the loop it holds the path of the last workbook
-            // named. The success dialog uses it to select that file in Explorer.
+            // named. convertedPathName holds the last one written, which the success dialog
+            // selects in Explorer; none written is a failure.
             string? finalPathName = null;
+            string? convertedPathName = null;
             theDialog.theAction = (() =>
             {
                 foreach (var item in localItems)
@@ -628,6 +636,11 @@ namespace QuaroTro
                         continue;
                     }
                     callConsoleExe(src, finalPathName, startpage, endpage, SelectedConvertMode);
+                    convertedPathName = finalPathName;
+                }
+                if (convertedPathName == null)
+                {
+                    throw new IOException(LocalizationManager.GetString("Common_OperationFailed"));
                 }
 
             });
@@ -648,7 +661,7 @@ namespace QuaroTro
                 if (System.Windows.Application.Current is App theApp)
                     theApp.do_stat("PDFToExcel", localItems.Count.ToString() + " Mode: " + go(SelectedConvertMode));
 
-                string argument = "/select, \"" + finalPathName + "\"";
+                string argument = "/select, \"" + convertedPathName + "\"";
                 SuccessInfo theSuccess = new SuccessInfo(argument);
                 theSuccess.ShowDialog();
             }

@@ -76,7 +76,7 @@ namespace QuaroTro
             if (fi == null)
                 return;
             // Explorer opens the file with its associated program.
-            System.Diagnostics.Process.Start("explorer.exe", fi.FileName);
+            System.Diagnostics.Process.Start("explorer.exe", "\"" + fi.FileName + "\"");
         }
         private void FileLocation(object sender, RoutedEventArgs e)
         {
@@ -105,7 +105,7 @@ namespace QuaroTro
             foreach (PdfFileItem obj in items)
             {
                 obj.PageIndex = pageindex;
-                pageindex += obj.PageCount;
+                pageindex += Math.Max(obj.PageCount, 0);
             }
             FileList.Items.Refresh();
             OnPropertyChanged();
@@ -136,7 +136,7 @@ namespace QuaroTro
                 int pageindex = 1;
                 foreach (PdfFileItem obj in items)
                 {
-                    pageindex += obj.PageCount;
+                    pageindex += Math.Max(obj.PageCount, 0);
                 }
                 foreach (String file in fileNames)
                 {
@@ -152,7 +152,7 @@ namespace QuaroTro
                         EndPage = pagecount,
                         StartPage = 1
                     };
-                    pageindex += pagecount;
+                    pageindex += Math.Max(pagecount, 0);
                     pdffile.UpdateDateTime = File.GetLastWriteTime(file);
                     items.Add(pdffile);
                 }
@@ -170,7 +170,7 @@ namespace QuaroTro
                 int pageindex = 1;
                 foreach (PdfFileItem obj in items)
                 {
-                    pageindex += obj.PageCount;
+                    pageindex += Math.Max(obj.PageCount, 0);
                 }
                 String[] folders = dlg.FolderNames;
                 foreach (String folder in folders)
@@ -313,10 +313,12 @@ namespace QuaroTro
             processInfo.UseShellExecute = false;
             processInfo.CreateNoWindow = true;
             processInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            System.Diagnostics.Process p = System.Diagnostics.Process.Start(processInfo);
+            using System.Diagnostics.Process p = System.Diagnostics.Process.Start(processInfo);
             // Waiting for the helper here means files are converted one at a time, in list order,
-            // inside the waiting dialog's action.
+            // inside the waiting dialog's action. A failed file ends the run.
             p.WaitForExit();
+            if (p.ExitCode != 0)
+                throw new IOException(src + "\n" + LocalizationManager.GetString("Backend_ConversionFailed"));
         }
 
         private void DoConvert(object sender, RoutedEventArgs e)
@@ -328,6 +330,7 @@ namespace QuaroTro
 
             Waiting w = UiHelpers.CreateWaitingDialog();
             String finalPathName = null;
+            String convertedPathName = null;
             w.theAction = () =>
             {
                 foreach (PdfFileItem obj in items)
@@ -361,8 +364,12 @@ namespace QuaroTro
                     if (endpage >= startpage)
                     {
                         callConsoleExe(obj.FileName, finalPathName, startpage, endpage);
+                        convertedPathName = finalPathName;
                     }
                 }
+                // A run that wrote no file is a failure.
+                if (convertedPathName == null)
+                    throw new IOException(LocalizationManager.GetString("Common_OperationFailed"));
             };
             w.ShowDialog();
             // A non-empty Message from the waiting dialog is treated as failure. The usage count
@@ -383,9 +390,9 @@ namespace QuaroTro
                 {
                     app0.do_stat("PDFToHtml", items.Count.ToString());
                 }
-                // finalPathName holds the target of the last file in the loop, so only that file
+                // convertedPathName holds the target of the last file written, so only that file
                 // is selected when its location is opened.
-                String param = "/select, \"" + finalPathName + "\"";
+                String param = "/select, \"" + convertedPathName + "\"";
                 SuccessInfo frm = new SuccessInfo(param);
                 frm.ShowDialog();
             }

@@ -115,7 +115,7 @@ namespace QuaroTro
             foreach(PdfFileItem fileItem in items)
             {
                 fileItem.PageIndex = pageIndex;
-                pageIndex += fileItem.PageCount;
+                pageIndex += Math.Max(fileItem.PageCount, 0);
             }
             // items is a plain List that raises no change events, so the view has to be refreshed
             // by hand.
@@ -154,7 +154,7 @@ namespace QuaroTro
                 int pageIndex = 1;
                 foreach (var item in items)
                 {
-                    pageIndex += item.PageCount;
+                    pageIndex += Math.Max(item.PageCount, 0);
                 }
 
                 foreach (string file in files)
@@ -171,7 +171,7 @@ namespace QuaroTro
                         EndPage = pageCount,
                         StartPage = 1
                     };
-                    pageIndex += pageCount;
+                    pageIndex += Math.Max(pageCount, 0);
                     theItem.UpdateDateTime = System.IO.File.GetLastWriteTime(file);
                     items.Add(theItem);
                 }
@@ -191,7 +191,7 @@ namespace QuaroTro
                 int pageIndex = 1;
                 foreach (var item in items)
                 {
-                    pageIndex += item.PageCount;
+                    pageIndex += Math.Max(item.PageCount, 0);
                 }
 
                 string[] folders = dlg.FolderNames;
@@ -420,8 +420,11 @@ namespace QuaroTro
                             (uint)this.SelectedImageQuality,
                             (uint)this.SelectedImageFormat,
                             ref StatusReport);
-
-
+                            // A failure code ends the run, with the file's name in the message.
+                            if (ret_value != 0)
+                            {
+                                throw new IOException(aItem.FileName + "\n" + LocalizationManager.GetString("Common_OperationFailed"));
+                            }
                         }
 
                     }

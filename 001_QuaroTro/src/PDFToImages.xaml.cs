@@ -77,7 +77,7 @@ namespace QuaroTro
             var theItemInfo = (FileItem?)FileList.ItemContainerGenerator.ItemFromContainer(item);
             if (theItemInfo == null) return;
 
-            Process.Start("explorer.exe", theItemInfo.FileName);
+            Process.Start("explorer.exe", "\"" + theItemInfo.FileName + "\"");
         }
 
         private void FileLocation(object sender, RoutedEventArgs e)
@@ -109,7 +109,7 @@ namespace QuaroTro
             foreach (var item1 in items)
             {
                 item1.PageIndex = pageindex;
-                pageindex += item1.PageCount;
+                pageindex += Math.Max(item1.PageCount, 0);
             }
             FileList.Items.Refresh();
             OnPropertyChanged();
@@ -149,7 +149,7 @@ namespace QuaroTro
                 int pageindex = 1;
                 foreach (var theItem in items)
                 {
-                    pageindex += theItem.PageCount;
+                    pageindex += Math.Max(theItem.PageCount, 0);
                 }
 
                 foreach (var file in theFilenames)
@@ -166,7 +166,7 @@ namespace QuaroTro
                         EndPage = pagecount,
                         StartPage = 1
                     };
-                    pageindex += pagecount;
+                    pageindex += Math.Max(pagecount, 0);
                     item.UpdateDateTime = File.GetLastWriteTime(file);
                     items.Add(item);
                 }
@@ -188,7 +188,7 @@ namespace QuaroTro
                 int pageindex = 1;
                 foreach (var theItem in items)
                 {
-                    pageindex += theItem.PageCount;
+                    pageindex += Math.Max(theItem.PageCount, 0);
                 }
 
                 var thefolders = dialog.FolderNames;
@@ -411,6 +411,11 @@ namespace QuaroTro
                         // The library takes a zero-based first page and a page count. For example,
                         // StartPage 3 and EndPage 5 pass start 2 and count 3.
                         var convert_result = PdfiumExtendLib.pdf_to_image(item.FileName, null, (uint)(displayStart - 1), (uint)(displayEnd + 1 - displayStart), finalPathName, (uint)SelectedImageQuality, (uint)SelectedImageFormat, ref number_of_files);
+                        // A failure code ends the run, with the file's name in the message.
+                        if (convert_result != 0)
+                        {
+                            throw new IOException(item.FileName + "\n" + LocalizationManager.GetString("Common_OperationFailed"));
+                        }
                     }
                 }
                 return;

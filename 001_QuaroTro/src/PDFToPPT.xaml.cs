@@ -69,7 +69,7 @@ namespace QuaroTro
             {
                 return;
             }
-            Process.Start("explorer.exe", file_name);
+            Process.Start("explorer.exe", "\"" + file_name + "\"");
         }
         private void FileLocation(object sender, RoutedEventArgs e)
         {
@@ -110,7 +110,7 @@ namespace QuaroTro
             foreach (var pgitem in items)
             {
                 pgitem.PageIndex = pgindex;
-                pgindex += pgitem.PageCount;
+                pgindex += Math.Max(pgitem.PageCount, 0);
             }
             FileList.Items.Refresh();
             // Raising PropertyChanged with no name refreshes every binding, including
@@ -148,7 +148,7 @@ namespace QuaroTro
                 int pg = 1;
                 foreach (var fileItem in items)
                 {
-                    pg += fileItem.PageCount;
+                    pg += Math.Max(fileItem.PageCount, 0);
                 }
                 foreach (string filename in files)
                 {
@@ -164,7 +164,7 @@ namespace QuaroTro
                         EndPage = pgc,
                         StartPage = 1
                     };
-                    pg += pgc;
+                    pg += Math.Max(pgc, 0);
                     item.UpdateDateTime = File.GetLastWriteTime(filename);
                     items.Add(item);
                 }
@@ -186,7 +186,7 @@ namespace QuaroTro
 
                 foreach (var fileItem in items)
                 {
-                    pg += fileItem.PageCount;
+                    pg += Math.Max(fileItem.PageCount, 0);
                 }
                 var foloders = dialog.FolderNames;
                 foreach (var folder in foloders)
@@ -355,8 +355,13 @@ namespace QuaroTro
             cmd_psi.CreateNoWindow = true;
             cmd_psi.WindowStyle = ProcessWindowStyle.Hidden;
 
-            Process? cmd = Process.Start(cmd_psi);
+            using Process? cmd = Process.Start(cmd_psi);
             cmd.WaitForExit();
+            // A failed file ends the run, with its name in the message.
+            if (cmd.ExitCode != 0)
+            {
+                throw new IOException(src + "\n" + LocalizationManager.GetString("Backend_ConversionFailed"));
+            }
         }
         private void DoConvert(object sender, RoutedEventArgs e)
         {
@@ -368,9 +373,10 @@ namespace QuaroTro
                 return;
             }
             Waiting waiting = UiHelpers.CreateWaitingDialog();
-            // Holds the last output path written; after the loop it names the file shown in the
-            // success dialog. It stays null if the list is empty.
+            // Holds the last output path named; convertedPathName the last one written, which
+            // the success dialog shows. None written is a failure.
             string finalPathName = null;
+            string convertedPathName = null;
             waiting.theAction = () =>
             {
                 foreach (var scrItem in items)
@@ -401,7 +407,14 @@ namespace QuaroTro
                     if (startpage < 1) startpage = 1;
                     if (endpage > scrItem.PageCount) endpage = scrItem.PageCount;
                     if (endpage >= startpage)
+                    {
                         callConsoleExe(scrItem.FileName, finalPathName, startpage, endpage);
+                        convertedPathName = finalPathName;
+                    }
+                }
+                if (convertedPathName == null)
+                {
+                    throw new IOException(LocalizationManager.GetString("Common_OperationFailed"));
                 }
             };
             waiting.ShowDialog();
@@ -424,7 +437,7 @@ namespace QuaroTro
                 app2.do_stat("PDFToPPT", items.Count.ToString());
             }
 
-            string args = "/select, \"" + finalPathName + "\"";
+            string args = "/select, \"" + convertedPathName + "\"";
             SuccessInfo si = new SuccessInfo(args);
             si.ShowDialog();
         }

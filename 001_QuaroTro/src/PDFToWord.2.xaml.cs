@@ -138,7 +138,7 @@ namespace QuaroTro
             {
                 return;
             }
-            using Process? process = Process.Start("explorer.exe", temp.FileName);
+            using Process? process = Process.Start("explorer.exe", "\"" + temp.FileName + "\"");
         }
 
         void FileLocation(object sender, RoutedEventArgs e)
@@ -421,10 +421,14 @@ namespace QuaroTro
             psi.UseShellExecute = false;
             psi.CreateNoWindow = true;
             psi.WindowStyle = ProcessWindowStyle.Hidden;
-            var proc = Process.Start(psi);
+            using var proc = Process.Start(psi);
             // Blocks until the converter exits, so files are converted one after another. This
-            // runs on the waiting dialog's worker thread.
+            // runs on the waiting dialog's worker thread. A failed file ends the batch.
             proc?.WaitForExit();
+            if (proc?.ExitCode != 0)
+            {
+                throw new IOException($"{src}\n{LocalizationManager.GetString("Backend_ConversionFailed")}");
+            }
         }
 
         async void DoConvert(object sender, RoutedEventArgs e)
@@ -497,6 +501,8 @@ namespace QuaroTro
 
             Waiting window = UiHelpers.CreateWaitingDialog();
             string? finalPathName = null;
+            // The last file written; none written is a failure.
+            string? convertedPathName = null;
             // Runs on a thread-pool thread inside Waiting, so it must not touch UI elements.
             window.theAction = () => 
             {
@@ -532,7 +538,12 @@ namespace QuaroTro
                     if (endPage >= startPage)
                     {
                         callConsoleExe(file.FileName, finalPathName, startPage, endPage, SelectedConvertMode);
+                        convertedPathName = finalPathName;
                     }
+                }
+                if (convertedPathName == null)
+                {
+                    throw new IOException(LocalizationManager.GetString("Common_OperationFailed"));
                 }
             };
             window.ShowDialog();
@@ -549,9 +560,9 @@ namespace QuaroTro
                 (Application.Current as App)?.do_stat(
                     "PDFToWord",
                     $"{localItems.Count} Mode: {mode_index2string(SelectedConvertMode)}");
-                // finalPathName is the last output name computed, which the success dialog opens
+                // convertedPathName is the last output written, which the success dialog opens
                 // highlighted.
-                var cmdp = $"/select, \"{finalPathName}\"";
+                var cmdp = $"/select, \"{convertedPathName}\"";
                 SuccessInfo successInfo = new(cmdp);
                 successInfo.ShowDialog();
             }
@@ -600,7 +611,7 @@ namespace QuaroTro
             foreach (var item in items)
             {
                 item.PageIndex = nextPageIndex;
-                nextPageIndex += item.PageCount;
+                nextPageIndex += Math.Max(item.PageCount, 0);
             }
         }
 
@@ -610,7 +621,7 @@ namespace QuaroTro
             int nextPageIndex = 1;
             foreach (var currentItem in items)
             {
-                nextPageIndex += currentItem.PageCount;
+                nextPageIndex += Math.Max(currentItem.PageCount, 0);
             }
             return nextPageIndex;
         }

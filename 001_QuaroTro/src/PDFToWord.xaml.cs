@@ -137,7 +137,7 @@ where T : DependencyObject
             {
                 return;
             }
-            Process.Start("explorer.exe", fi.FileName);
+            Process.Start("explorer.exe", "\"" + fi.FileName + "\"");
         }
 
         // 打开路径
@@ -178,7 +178,7 @@ where T : DependencyObject
             foreach (var item1 in items)
             {
                 item1.PageIndex = count;
-                count += item1.PageCount;
+                count += Math.Max(item1.PageCount, 0);
             }
             FileList.Items.Refresh();
             // A null name refreshes every binding, including isEnableConvertNow.
@@ -213,7 +213,7 @@ where T : DependencyObject
                 string[] newFiles = openFileDialog.FileNames;
                 foreach (var item in items)
                 {
-                    count += item.PageCount;
+                    count += Math.Max(item.PageCount, 0);
                 }
                 foreach (var file in newFiles)
                 {
@@ -229,7 +229,7 @@ where T : DependencyObject
                         StartPage = 1
 
                     };
-                    count += pageCountItem;
+                    count += Math.Max(pageCountItem, 0);
                     fi.UpdateDateTime = File.GetLastWriteTime(file);
                     items.Add(fi);
                 }
@@ -250,7 +250,7 @@ where T : DependencyObject
                 int count = 1;
                 foreach (var item in items)
                 {
-                    count += item.PageCount;
+                    count += Math.Max(item.PageCount, 0);
                 }
                 string[] list = openFileDialog.FolderNames;
                 foreach (string dir in list)
@@ -432,10 +432,12 @@ where T : DependencyObject
             p.UseShellExecute = false;
             p.CreateNoWindow = true;
             p.WindowStyle = ProcessWindowStyle.Hidden;
-            Process proc = Process.Start(p);
+            using Process proc = Process.Start(p);
             // Blocks until the converter exits. It is called from inside the waiting dialog's
-            // background task, not on the UI thread.
+            // background task, not on the UI thread. A failed file ends the batch with its name.
             proc.WaitForExit();
+            if (proc.ExitCode != 0)
+                throw new IOException(src + "\n" + LocalizationManager.GetString("Backend_ConversionFailed"));
         }
 
         // 转换
@@ -510,6 +512,8 @@ where T : DependencyObject
 
             Waiting dd = UiHelpers.CreateWaitingDialog();
             string finalPathName = null;
+            // The last file written, selected by the success dialog; none written is a failure.
+            string convertedPathName = null;
             // Runs on a thread-pool thread inside Waiting, so it must not touch UI elements. An
             // exception ends the whole batch and its message becomes dd.Message.
             dd.theAction = () =>
@@ -548,7 +552,10 @@ where T : DependencyObject
                         continue;
                     }
                     callConsoleExe(item.FileName, finalPathName, startpageSub, endpageSub, SelectedConvertMode);
+                    convertedPathName = finalPathName;
                 }
+                if (convertedPathName == null)
+                    throw new IOException(LocalizationManager.GetString("Common_OperationFailed"));
             };
             // ShowDialog returns only after the action has finished or failed.
             dd.ShowDialog();
@@ -568,7 +575,7 @@ where T : DependencyObject
                 // Files skipped for an empty range are still counted.
                 app?.do_stat("PDFToWord", localItems.Count.ToString() + " Mode: " + PDFToWord.he(SelectedConvertMode));
                 // 打开目标文件
-                string theFileOrFolder = "/select, \"" + finalPathName + "\"";
+                string theFileOrFolder = "/select, \"" + convertedPathName + "\"";
                 SuccessInfo win = new SuccessInfo(theFileOrFolder);
                 win.ShowDialog();
             }

@@ -181,6 +181,12 @@ namespace QuaroTro
                         bitmap_1.Source = src; ;
                     }
                     break;
+                default:
+                    {
+                        // 0 or above 8 is no EXIF orientation, so the image is kept as it is.
+                        bitmap_1.Source = src;
+                    }
+                    break;
             }
             bitmap_1.EndInit();
 
@@ -234,7 +240,8 @@ namespace QuaroTro
                     BitmapFrame bitmapSource = decoder.Frames[_page_in_file_index];
                     var info = (BitmapMetadata)bitmapSource.Metadata;
 
-                    bool isJpg = (info.Format == "jpg");
+                    // Formats such as BMP expose no metadata, and are no JPEG.
+                    bool isJpg = (info?.Format == "jpg");
                     if (isJpg)
                     {
                         // 只有 jpg 的 EXIF 才能保存方向信息, ORIENTATION, tag 0x0112

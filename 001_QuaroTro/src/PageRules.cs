@@ -32,10 +32,8 @@ namespace QuaroTro {
                     if (string.IsNullOrEmpty(field)) {
                         return new ValidationResult(false, LocalizationManager.GetString("Common_InvalidInput"));
                     }
-                    // int.Parse throws when a captured field is too large for an int, because this
-                    // rule has no try block, unlike PageCountRule.
-                    int current = int.Parse(field);
-                    if (current <= lastvalue) {
+                    // A captured field too large for an int is invalid input too.
+                    if (!int.TryParse(field, out int current) || current <= lastvalue) {
                         return new ValidationResult(false, LocalizationManager.GetString("Common_InvalidInput"));
                     }
                     lastvalue = current;

@@ -49,10 +49,9 @@ namespace QuaroTro
                         return new ValidationResult(false, LocalizationManager.GetString("Common_InvalidInput"));
                     }
 
-                    int s1 = int.Parse(ts[0]);
-                    int s2 = int.Parse(ts[1]);
-                    // Ranges must strictly ascend: "2-5" passes, "5-5" and "6-2" fail.
-                    if (s1 >= s2)
+                    // Ranges must strictly ascend: "2-5" passes, "5-5" and "6-2" fail, and so does a
+                    // number too large for an int.
+                    if (!int.TryParse(ts[0], out int s1) || !int.TryParse(ts[1], out int s2) || s1 >= s2)
                     {
                         return new ValidationResult(false, LocalizationManager.GetString("Common_InvalidInput"));
                     }

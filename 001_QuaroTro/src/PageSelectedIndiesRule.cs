@@ -45,10 +45,9 @@ namespace QuaroTro
                 {
                     return new ValidationResult(false, LocalizationManager.GetString("Common_InvalidInput"));
                 }
-                int i1 = int.Parse(nums[0]);
-                int i2 = int.Parse(nums[1]);
-                // The start must be strictly below the end, so "5-5" and "8-3" are rejected.
-                if(i1 >= i2)
+                // A number too large for an int is invalid input, as is a start not strictly below
+                // the end, so "5-5" and "8-3" are rejected.
+                if(!int.TryParse(nums[0], out int i1) || !int.TryParse(nums[1], out int i2) || i1 >= i2)
                 {
                     return new ValidationResult(false, LocalizationManager.GetString("Common_InvalidInput"));
                 }

@@ -33,7 +33,8 @@ namespace QuaroTro
 
         /// <summary>
         /// Converts src_file_list[i] into the PDF obj_file_list[i], for src_file_count files. The app
-        /// always passes 1, 0 and true for mode, option and flag.
+        /// always passes 1, 0 and true for mode, option and flag. Returns 0 on success, otherwise
+        /// an error code.
         /// </summary>
         [DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         public static extern int images_to_pdfs(string[] src_file_list, uint src_file_count, string[] obj_file_list,
@@ -41,6 +42,7 @@ namespace QuaroTro
 
         /// <summary>
         /// Splits pages start_page..end_page of the file after each of split_pages into out_folder; split_count receives the number of files written.
+        /// Returns 0 on success, otherwise an error code.
         /// </summary>
         [DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         public static extern int pdf_split(string file_name, string? password, uint start_page, uint end_page,
@@ -48,7 +50,8 @@ namespace QuaroTro
 
         /// <summary>
         /// Splits pages start_page..end_page of the file into files of pages_per_file pages each in
-        /// out_folder; split_count receives the number of files written.
+        /// out_folder; split_count receives the number of files written. Returns 0 on success,
+        /// otherwise an error code.
         /// </summary>
         [DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         public static extern int pdf_split_fix(string file_name, string? password, uint start_page, uint end_page,
@@ -57,7 +60,7 @@ namespace QuaroTro
         /// <summary>
         /// Renders page_count pages from start_page on as images named after out_path, at the
         /// quality and in the format the PDFToImages view offers; number_of_files receives the
-        /// number of images written.
+        /// number of images written. Returns 0 on success, otherwise an error code.
         /// </summary>
         [DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         public static extern int pdf_to_image(string file_name, string? password, uint start_page, uint page_count,

@@ -49,6 +49,8 @@ namespace QuaroTro
             // Ticks of 200 ms at 30 degrees each turn the spinner once every 2.4 seconds.
             dispatcherTimerState.Interval = new TimeSpan(0, 0, 0, 0, 200);
             dispatcherTimerState.Start();
+            // The timer would keep ticking, and keep this window alive, after it closes.
+            Closed += (sender, e) => dispatcherTimerState.Stop();
 
             RotationAngel = 0;
         }
@@ -66,8 +68,7 @@ namespace QuaroTro
             Mouse.OverrideCursor = Cursors.Wait;
             if (theAction == null)
             {
-                DialogResult = true;
-                CustomClose();
+                CustomClose(true);
             }
             else
             {
@@ -79,12 +80,10 @@ namespace QuaroTro
                 {
                     // Set before closing so the caller can read it once ShowDialog returns.
                     Message = ex.Message;
-                    DialogResult = false;
-                    CustomClose();
+                    CustomClose(false);
                     return;
                 }
-                DialogResult = true;
-                CustomClose();
+                CustomClose(true);
             }
         }
 
@@ -104,10 +103,12 @@ namespace QuaroTro
             }
         }
 
-        void CustomClose()
+        void CustomClose(bool result)
         {
+            // Set before DialogResult, whose close of the modal dialog OnClosing then lets
+            // through.
             _is_custom_close = true;
-            Close();
+            DialogResult = result;
             // Restores the cursor that was set to Wait when the dialog loaded.
             Mouse.OverrideCursor = Cursors.Arrow;
         }

@@ -32,6 +32,8 @@ namespace QuaroTro
             // Ticks of 200 ms turning 30 degrees each rotate the image once every 2.4 seconds.
             dispatcherTimer.Interval = new TimeSpan(0, 0, 0, 0, 200);
             dispatcherTimer.Start();
+            // The timer would keep ticking, and keep this window alive, after it closes.
+            Closed += (sender, e) => dispatcherTimer.Stop();
             RotationAngel = 0;
         }
         public double RotationAngel { get; set; }
@@ -48,8 +50,7 @@ namespace QuaroTro
             if (theAction == null)
             {
                 // Without an action the dialog closes at once with DialogResult true.
-                this.DialogResult = true;
-                CustomClose();
+                CustomClose(true);
                 return;
             }
             // 后台工作
@@ -65,13 +66,11 @@ namespace QuaroTro
             catch (Exception ex)
             {
                 Message = ex.Message;
-                this.DialogResult = false;
-                CustomClose();
+                CustomClose(false);
                 return;
             }
             // 完成
-            this.DialogResult = true;
-            CustomClose();
+            CustomClose(true);
         }
         protected override void OnClosing(CancelEventArgs e)
         {
@@ -85,11 +84,12 @@ namespace QuaroTro
             // while work runs.
             e.Cancel = true;
         }
-        private void CustomClose()
+        private void CustomClose(bool result)
         {
-            // Set before Close so OnClosing lets this close through.
+            // Set before DialogResult, whose close of the modal dialog OnClosing then lets
+            // through.
             _is_custom_close = true;
-            this.Close();
+            this.DialogResult = result;
             Mouse.OverrideCursor = Cursors.Arrow;
         }
     }

@@ -116,7 +116,7 @@ namespace PDFOfficeBack
         {
             // Column edges are the sorted left edges of all cells. An edge within 1 unit of the
             // last kept edge joins it, so 10, 10.6, 11.2, 80 gives [10, 11.2, 80].
-            var columns = table.RowList.SelectMany(row => row.CellList).Select(cell => cell.Rectangle.LLX).OrderBy(left => left).Select(left => left)
+            var columns = table.RowList.SelectMany(row => row.CellList).Select(cell => cell.Rectangle.LLX).OrderBy(left => left)
                 .Aggregate(new List<double>(), (result, left) => { if (result.Count == 0 || left - result[^1] > 1) result.Add(left); return result; });
             var rows = new List<string[]>();
             foreach (var tableRow in table.RowList)

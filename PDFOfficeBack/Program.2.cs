@@ -358,7 +358,7 @@ namespace PDFOfficeBack
                     var myEncoderParameter = new EncoderParameter(myEncoder, (byte)75);
                     myEncoderParameters.Param[0] = myEncoderParameter;
 
-                    var ici = ImageCodecInfo.GetImageEncoders().FirstOrDefault(codec1 => codec1.FormatID == System.Drawing.Imaging.ImageFormat.Png.Guid);
+                    var ici = ImageCodecInfo.GetImageEncoders().FirstOrDefault(codec => codec.FormatID == System.Drawing.Imaging.ImageFormat.Png.Guid);
                     destImage.Save(stream, ici, myEncoderParameters);
                 }
             }

@@ -235,7 +235,7 @@ namespace PDFOfficeBack
 
         public static void OptimizeFileSize(String srcFile, String targetFilePath, int zipLevel)
         {
-            Document pdfDocument1 = new Document(srcFile, "");
+            Document pdfDocument = new Document(srcFile, "");
 
             OptimizationOptions opi = new OptimizationOptions();
 
@@ -262,12 +262,12 @@ namespace PDFOfficeBack
                 opi.ImageCompressionOptions.ImageQuality = 75;
             }
 
-            pdfDocument1.OptimizeResources(opi);
+            pdfDocument.OptimizeResources(opi);
 
             // Only fonts that are already embedded are subset. This runs after resource
             // optimization, just before saving.
-            pdfDocument1.FontUtilities.SubsetFonts(FontSubsetStrategy.SubsetEmbeddedFontsOnly);
-            pdfDocument1.Save(targetFilePath);
+            pdfDocument.FontUtilities.SubsetFonts(FontSubsetStrategy.SubsetEmbeddedFontsOnly);
+            pdfDocument.Save(targetFilePath);
         }
 
         public static void resize_image(System.Drawing.Image image, int width, int height, string full_path)
@@ -289,7 +289,7 @@ namespace PDFOfficeBack
                     encoder_params.Param[0] = encoder_param;
 
                     // Next few lines is logic to pick the output file encoding
-                    var codecInfo = ImageCodecInfo.GetImageEncoders().FirstOrDefault(codec1 => codec1.FormatID == ImageFormat.Png.Guid);
+                    var codecInfo = ImageCodecInfo.GetImageEncoders().FirstOrDefault(codec => codec.FormatID == ImageFormat.Png.Guid);
 
                     destImage.Save(stream, codecInfo, encoder_params);
                 }
@@ -308,17 +308,13 @@ namespace PDFOfficeBack
             if (wwidth / twidth > wheight / theight) //water wide, need resize water width to target width
             {
                 result_width = pdf_width;
-                double temp = water_height;
-                temp /= (wwidth / twidth);
                 // The cast truncates, so the scaled side can be up to one unit short.
-                result_height = (int)temp;
+                result_height = (int)(water_height / (wwidth / twidth));
             }
             else //need resize water height to target height
             {
                 result_height = pdf_height;
-                double temp = water_width;
-                temp /= (wheight / theight);
-                result_width = (int)temp;
+                result_width = (int)(water_width / (wheight / theight));
             }
         }
 

@@ -146,7 +146,7 @@ namespace QuaroTro
             { 
                 return; 
             }
-            if (((ItemsControl)FileList).ItemContainerGenerator.ItemFromContainer(listViewItem) is FileItem fileItem)
+            if (FileList.ItemContainerGenerator.ItemFromContainer(listViewItem) is FileItem fileItem)
             {
                 System.Diagnostics.Process.Start("explorer.exe", "\"" + fileItem.FileName + "\"");
             }
@@ -159,7 +159,7 @@ namespace QuaroTro
             {
                 return;
             }
-            if (((ItemsControl)FileList).ItemContainerGenerator.ItemFromContainer(listViewItem) is FileItem fileItem)
+            if (FileList.ItemContainerGenerator.ItemFromContainer(listViewItem) is FileItem fileItem)
             {
                 // "/select," makes Explorer open the containing folder with the file highlighted.
                 // The quotes keep paths with spaces intact.
@@ -175,7 +175,7 @@ namespace QuaroTro
             {
                 return;
             }
-            if (((ItemsControl)FileList).ItemContainerGenerator.ItemFromContainer(listViewItem) is FileItem fileItem)
+            if (FileList.ItemContainerGenerator.ItemFromContainer(listViewItem) is FileItem fileItem)
             {
                 items.Remove(fileItem);
                 // Indexes are cumulative, so removing one row shifts every later row. Recompute
@@ -186,7 +186,7 @@ namespace QuaroTro
                     item.PageIndex = pageIndex;
                     pageIndex += Math.Max(item.PageCount, 0);
                 }
-                ((ItemsControl)FileList).Items.Refresh();
+                FileList.Items.Refresh();
                 OnPropertyChanged(null);
             }
         }
@@ -213,30 +213,29 @@ namespace QuaroTro
             openFileDialog.Multiselect = true;
             if (openFileDialog.ShowDialog() == true)
             {
-                string[] array = openFileDialog.FileNames;
+                string[] fileNames = openFileDialog.FileNames;
                 // New files continue numbering after the pages already listed.
                 int pageIndex = 1;
-                foreach (FileItem item2 in items)
+                foreach (FileItem item in items)
                 {
-                    pageIndex += Math.Max(item2.PageCount, 0);
+                    pageIndex += Math.Max(item.PageCount, 0);
                 }
-                string[] array2 = array;
-                foreach (string text in array2)
+                foreach (string fileName in fileNames)
                 {
-                    int num = PdfiumExtendLib.get_file_page_count(text, "");
+                    int pageCount = PdfiumExtendLib.get_file_page_count(fileName, "");
                     FileItem fileItem = new FileItem
                     {
-                        FileName = text,
-                        BackgroundColor = ((num <= 0) ? new SolidColorBrush(Colors.Red) : new SolidColorBrush(Colors.White)),
-                        PageCount = num,
+                        FileName = fileName,
+                        BackgroundColor = ((pageCount <= 0) ? new SolidColorBrush(Colors.Red) : new SolidColorBrush(Colors.White)),
+                        PageCount = pageCount,
                         PageIndex = pageIndex
                     };
-                    pageIndex += Math.Max(num, 0);
-                    fileItem.UpdateDateTime = File.GetLastWriteTime(text);
+                    pageIndex += Math.Max(pageCount, 0);
+                    fileItem.UpdateDateTime = File.GetLastWriteTime(fileName);
                     items.Add(fileItem);
                 }
             }
-            ((ItemsControl)FileList).Items.Refresh();
+            FileList.Items.Refresh();
             OnPropertyChanged("isEnableConvertNow");
         }
         private void AddFolder(object sender, RoutedEventArgs e)
@@ -249,38 +248,38 @@ namespace QuaroTro
             if (openFolderDialog.ShowDialog() == true)
             {
                 int pageIndex = 1;
-                foreach (FileItem item3 in items)
+                foreach (FileItem item in items)
                 {
-                    pageIndex += Math.Max(item3.PageCount, 0);
+                    pageIndex += Math.Max(item.PageCount, 0);
                 }
                 string[] folderNames = openFolderDialog.FolderNames;
                 foreach (string path in folderNames)
                 {
                     string[] files = Directory.GetFiles(path);
-                    foreach (string text in files)
+                    foreach (string fileName in files)
                     {
                         // PDFs in the folder are skipped. Unreadable files are dropped silently,
                         // unlike in AddFiles.
-                        if (!text.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
+                        if (!fileName.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
                         {
-                            int num = PdfiumExtendLib.get_file_page_count(text, null);
-                            if(num > 0)
+                            int pageCount = PdfiumExtendLib.get_file_page_count(fileName, null);
+                            if(pageCount > 0)
                             {
                                 FileItem fileItem = new FileItem
                                 {
-                                    FileName = text,
-                                    BackgroundColor = ((num == 0) ? new SolidColorBrush(Colors.Red) : new SolidColorBrush(Colors.White)),
-                                    PageCount = num,
+                                    FileName = fileName,
+                                    BackgroundColor = ((pageCount == 0) ? new SolidColorBrush(Colors.Red) : new SolidColorBrush(Colors.White)),
+                                    PageCount = pageCount,
                                     PageIndex = pageIndex
                                 };
-                                pageIndex += num;
-                                fileItem.UpdateDateTime = File.GetLastWriteTime(text);
+                                pageIndex += pageCount;
+                                fileItem.UpdateDateTime = File.GetLastWriteTime(fileName);
                                 items.Add(fileItem);
                             }
                         }
                     }
                 }
-                ((ItemsControl)FileList).Items.Refresh();
+                FileList.Items.Refresh();
                 OnPropertyChanged(null);
             }
         }
@@ -350,7 +349,7 @@ namespace QuaroTro
         {
             items.Clear();
 
-            ((ItemsControl)FileList).Items.Refresh();
+            FileList.Items.Refresh();
             OnPropertyChanged(null);
         }
         private void DoConvert(object sender, RoutedEventArgs e)
@@ -364,43 +363,43 @@ namespace QuaroTro
             // Parallel arrays: entry i of srcFileList is converted to entry i of objFileList.
             string[] srcFileList = new string[items.Count];
             string[] objFileList = new string[items.Count];
-            int num = 0;
+            int index = 0;
             foreach (FileItem srcFile in items)
             {
-                srcFileList[num] = srcFile.FileName;
-                string text = OutputFolder;
+                srcFileList[index] = srcFile.FileName;
+                string folderName = OutputFolder;
                 // Removes a trailing separator of either kind before one backslash is appended:
                 // "C:\out\" and "C:\out/" both become "C:\out\".
-                text = text.TrimEnd('\\');
-                text = text.TrimEnd('/');
-                text += "\\";
-                string text2 = text + Path.GetFileNameWithoutExtension(srcFile.FileName);
-                text2 += ".pdf";
+                folderName = folderName.TrimEnd('\\');
+                folderName = folderName.TrimEnd('/');
+                folderName += "\\";
+                string targetFile = folderName + Path.GetFileNameWithoutExtension(srcFile.FileName);
+                targetFile += ".pdf";
                 // Existing files are never overwritten. If "photo.pdf" exists, "photo1.pdf" is
                 // tried, then "photo2.pdf", and so on. A name given to an earlier file of this batch
                 // counts as taken too, whatever its letter case, so "a.jpg" and "A.png" don't both
                 // become "a.pdf".
-                int num2 = 1;
-                while (Path.Exists(text2) || objFileList.Take(num).Contains(text2, StringComparer.OrdinalIgnoreCase))
+                int suffix = 1;
+                while (Path.Exists(targetFile) || objFileList.Take(index).Contains(targetFile, StringComparer.OrdinalIgnoreCase))
                 {
 
-                    string text3 = Path.GetFileNameWithoutExtension(srcFile.FileName);
-                    text3 += num2.ToString();
-                    text2 = Path.GetDirectoryName(text2) + "\\" + text3 + ".pdf";
-                    num2++;
+                    string numberedName = Path.GetFileNameWithoutExtension(srcFile.FileName);
+                    numberedName += suffix.ToString();
+                    targetFile = Path.GetDirectoryName(targetFile) + "\\" + numberedName + ".pdf";
+                    suffix++;
                 }
-                objFileList[num] = text2;
-                num++;
+                objFileList[index] = targetFile;
+                index++;
             }
             Waiting waiting = UiHelpers.CreateWaitingDialog();
             // The conversion runs while the waiting dialog is shown.
             waiting.theAction = delegate
             {
-                int objLength = 0;
-                int num3 = PdfiumExtendLib.images_to_pdfs(srcFileList, (uint)items.Count, objFileList, 1u, 0,
-                    true, ref objLength);
+                int error = 0;
+                int ret = PdfiumExtendLib.images_to_pdfs(srcFileList, (uint)items.Count, objFileList, 1u, 0,
+                    true, ref error);
                 // A failure code becomes the dialog's Message through the exception.
-                if (num3 != 0)
+                if (ret != 0)
                 {
                     throw new IOException(LocalizationManager.GetString("Common_OperationFailed"));
                 }
@@ -417,8 +416,8 @@ namespace QuaroTro
             (Application.Current as App)?.do_stat("ImagesToPdfs", items.Count.ToString());
             // Valid because items is non-empty here. The success dialog receives an Explorer
             // argument that selects the last file written.
-            string text4 = "/select, \"" + objFileList[items.Count - 1] + "\"";
-            SuccessInfo successInfo = new SuccessInfo(text4);
+            string argument = "/select, \"" + objFileList[items.Count - 1] + "\"";
+            SuccessInfo successInfo = new SuccessInfo(argument);
             successInfo.ShowDialog();
         }
 

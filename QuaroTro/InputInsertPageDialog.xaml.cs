@@ -145,12 +145,12 @@ namespace QuaroTro
 
 		private void InsertOk(object? sender, RoutedEventArgs e)
 		{
-			base.DialogResult = new bool?(true);
+			base.DialogResult = true;
 		}
 
 		private void InsertCancel(object? sender, RoutedEventArgs e)
 		{
-			base.DialogResult = new bool?(false);
+			base.DialogResult = false;
 		}
 
 		/// <summary>
@@ -170,8 +170,7 @@ namespace QuaroTro
 			int childrenCount = VisualTreeHelper.GetChildrenCount(parent);
 			for (int i = 0; i < childrenCount; i++)
 			{
-				DependencyObject dependencyObject = VisualTreeHelper.GetChild(parent, i);
-				if (!InputInsertPageDialog.IsValid(dependencyObject))
+				if (!InputInsertPageDialog.IsValid(VisualTreeHelper.GetChild(parent, i)))
 				{
 					return false;
 				}

@@ -223,8 +223,7 @@ namespace QuaroTro
                     }
                     if(u_oriention != 1)
                     {
-                        var rotated = rotate_and_flip(frame, u_oriention);
-                        return rotated;
+                        return rotate_and_flip(frame, u_oriention);
                     }
                 }
 

@@ -231,8 +231,8 @@ namespace QuaroTro
                 {
                     // 显示的是图片
                     var decoder = BitmapDecoder.Create(_usedFileList[_file_index].stream, BitmapCreateOptions.None, BitmapCacheOption.Default);
-                    int num = decoder.Frames.Count;
-                    if (_page_in_file_index >= num)
+                    int image_count = decoder.Frames.Count;
+                    if (_page_in_file_index >= image_count)
                     {
                         return null;
                     }
@@ -246,24 +246,24 @@ namespace QuaroTro
                     {
                         // 只有 jpg 的 EXIF 才能保存方向信息, ORIENTATION, tag 0x0112
                         // 方向信息：2（y轴翻转）,3（旋转180度）,4（x轴翻转）,6（旋转90度）,5（x轴翻转+旋转90度）,7（y轴翻转+旋转90度）,8（旋转270度）
-                        object z = info.GetQuery("/app1/ifd/{ushort=274}");
-                        UInt16 u16 = 1;
-                        if (z != null)
+                        object o_oriention = info.GetQuery("/app1/ifd/{ushort=274}");
+                        UInt16 u_oriention = 1;
+                        if (o_oriention != null)
                         {
                             // The orientation tag may come back as UInt16 or Int32. Any other
                             // type, or a missing tag, leaves 1, meaning no transform.
-                            if (z is UInt16 || z is Int32)
+                            if (o_oriention is UInt16 || o_oriention is Int32)
                             {
-                                u16 = Convert.ToUInt16(z);
+                                u_oriention = Convert.ToUInt16(o_oriention);
                             }
                         }
-                        if (u16 == 1)
+                        if (u_oriention == 1)
                         {
                             return bitmapSource;
                         }
                         else
                         {
-                            return rotate_and_flip(bitmapSource, u16);
+                            return rotate_and_flip(bitmapSource, u_oriention);
                         }
                     }
                     else

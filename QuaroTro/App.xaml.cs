@@ -195,8 +195,7 @@ namespace QuaroTro
 
         private string GetCountry()
         {
-            string country = RegionInfo.CurrentRegion.TwoLetterISORegionName;
-            return country;
+            return RegionInfo.CurrentRegion.TwoLetterISORegionName;
         }
         
     }

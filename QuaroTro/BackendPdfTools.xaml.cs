@@ -144,7 +144,7 @@ public partial class BackendPdfTools : INotifyPropertyChanged
 				BackgroundColor = Brushes.White,
 				UpdateDateTime = file.UpdateDateTime
 			}));
-			((CollectionView)FileList.Items).Refresh();
+			FileList.Items.Refresh();
 			Refresh();
 			return;
 		}
@@ -168,7 +168,7 @@ public partial class BackendPdfTools : INotifyPropertyChanged
 		};
 		loading.ShowDialog();
 		items.AddRange(loaded);
-		((CollectionView)FileList.Items).Refresh();
+		FileList.Items.Refresh();
 		Refresh();
 		if (loading.Message != "") UiHelpers.ShowErrorWithDetail(this, loading.Message);
 	}
@@ -192,7 +192,7 @@ public partial class BackendPdfTools : INotifyPropertyChanged
 	void ClearFiles(object sender, RoutedEventArgs e)
 	{
 		items.Clear();
-		((CollectionView)FileList.Items).Refresh();
+		FileList.Items.Refresh();
 		Refresh();
 	}
 
@@ -200,7 +200,7 @@ public partial class BackendPdfTools : INotifyPropertyChanged
 	void DeleteFile(object sender, RoutedEventArgs e)
 	{
 		if (RowItem(sender) is FileItem item) items.Remove(item);
-		((CollectionView)FileList.Items).Refresh();
+		FileList.Items.Refresh();
 		Refresh();
 	}
 

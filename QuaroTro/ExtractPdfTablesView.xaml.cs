@@ -464,7 +464,7 @@ namespace QuaroTro
         {
             // CSV gives one group per table. Per-PDF modes give one group per source file, in
             // first-seen order. Combined modes give a single group holding every selected table.
-            var groups = mode switch
+            return mode switch
             {
                 OutputMode.CsvPerTable => tables.Select(table => new[] { table }).ToArray(),
                 OutputMode.ExcelPerPdfPerTable
@@ -472,7 +472,6 @@ namespace QuaroTro
                     tables.GroupBy(table => table.Source).Select(group => group.ToArray()).ToArray(),
                 _ => [tables]
             };
-            return groups;
         }
 
         static string SaveCsvTable(DetectedTable table, string folder)

@@ -74,7 +74,7 @@ internal static class CrashReportQueue
         string archive = Path.Combine (directory, ArchiveFile);
         string? dumpError = null;
         bool dumpWasWritten = false;
-        bool clrFlagWasWritten = false;
+        bool hasExceptionContext = false;
         uint? dumpExceptionCode = null;
         string? exceptionAddress = null;
         List<CrashModule> modules = [];
@@ -90,7 +90,7 @@ internal static class CrashReportQueue
                 (dumpExceptionCode, exceptionAddress) = WindowsMiniDump.ReadException (parent, signal.ExceptionPointers);
                 // Returns whether the exception context was written into the dump; dumpWasWritten
                 // is set only after Write returns without throwing.
-                clrFlagWasWritten = WindowsMiniDump.Write (dump, parent, signal);
+                hasExceptionContext = WindowsMiniDump.Write (dump, parent, signal);
                 dumpWasWritten = true;
                 modules = WindowsMiniDump.Modules (parent);
             }
@@ -109,7 +109,7 @@ internal static class CrashReportQueue
         // When no native exception code was read, the managed HResult is reinterpreted as
         // unsigned, for example -2147024809 becomes 0x80070057. A thread id of 0 is recorded as
         // null.
-        CrashMetadata metadata = new (channel.Id, 1, "QuaroTro", "26.12.04", typeof (App).Module.ModuleVersionId, typeof (App).Assembly.GetCustomAttribute<AssemblyConfigurationAttribute> ()?.Configuration ?? "Unknown", GetWindowsVersion (), RuntimeInformation.OSArchitecture.ToString (), RuntimeInformation.ProcessArchitecture.ToString (), RuntimeInformation.FrameworkDescription, signal.CrashedAtUtc, TriggerName (signal.Trigger), managed?.Type, dumpExceptionCode ?? (managed is null ? null : unchecked((uint)managed.HResult)), parent.Id, signal.ThreadId == 0 ? null : signal.ThreadId, exceptionAddress, signal.ExitCode, clrFlagWasWritten, dumpError, GetPackageFullName (), managed, false);
+        CrashMetadata metadata = new (channel.Id, 1, "QuaroTro", "26.12.04", typeof (App).Module.ModuleVersionId, typeof (App).Assembly.GetCustomAttribute<AssemblyConfigurationAttribute> ()?.Configuration ?? "Unknown", GetWindowsVersion (), RuntimeInformation.OSArchitecture.ToString (), RuntimeInformation.ProcessArchitecture.ToString (), RuntimeInformation.FrameworkDescription, signal.CrashedAtUtc, TriggerName (signal.Trigger), managed?.Type, dumpExceptionCode ?? (managed is null ? null : unchecked((uint)managed.HResult)), parent.Id, signal.ThreadId == 0 ? null : signal.ThreadId, exceptionAddress, signal.ExitCode, hasExceptionContext, dumpError, GetPackageFullName (), managed, false);
         // Only the nested managed exception can grow the metadata past 256 KiB, so the fallback
         // drops inner exceptions and keeps the top-level type, message and stack.
         if (managed is not null && JsonSerializer.SerializeToUtf8Bytes (metadata, JsonOptions).Length > MaxMetadataBytes)

@@ -20,16 +20,16 @@ public sealed class WatermarkFontChoice
 
     static IReadOnlyList<WatermarkFontChoice> Load()
     {
-        var avalon = new List<WatermarkFontChoice>();
+        var fonts = new List<WatermarkFontChoice>();
         var identity = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (Typeface t in Fonts.SystemTypefaces)
+        foreach (Typeface typeface in Fonts.SystemTypefaces)
         {
             try
             {
                 // Only file-backed faces whose embedding rights are Installable or Editable are
                 // kept. The set drops a second typeface that resolves to the same font URI and
                 // face.
-                if (!t.TryGetGlyphTypeface(out GlyphTypeface glyph) ||
+                if (!typeface.TryGetGlyphTypeface(out GlyphTypeface glyph) ||
                     !glyph.FontUri.IsFile ||
                     glyph.EmbeddingRights is not (FontEmbeddingRight.Installable
                         or FontEmbeddingRight.Editable) ||
@@ -38,7 +38,7 @@ public sealed class WatermarkFontChoice
                 // The URI fragment holds the face index within a collection file. With no
                 // fragment, TryParse fails and leaves face at 0, the first face.
                 int.TryParse(glyph.FontUri.Fragment.TrimStart('#'), out int face);
-                avalon.Add(new WatermarkFontChoice
+                fonts.Add(new WatermarkFontChoice
                 {
                     DisplayName = Name(glyph.FamilyNames) + " — " + Name(glyph.FaceNames),
                     Path = glyph.FontUri.LocalPath,
@@ -51,7 +51,7 @@ public sealed class WatermarkFontChoice
             {
             }
         }
-        return [.. avalon.OrderBy(font => font.DisplayName, StringComparer.CurrentCultureIgnoreCase)];
+        return [.. fonts.OrderBy(font => font.DisplayName, StringComparer.CurrentCultureIgnoreCase)];
     }
 
     static string Name(IDictionary<CultureInfo, string> names)

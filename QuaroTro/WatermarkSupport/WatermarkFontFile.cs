@@ -59,7 +59,7 @@ public static class WatermarkFontFile
         int n = U16(bytes, sfnt + 4);
         Range(bytes, sfnt + 12, checked(n * 16));
         var rows = new List<(uint Tag, int Offset, int Length)>();
-        bool os2Fresh = false;
+        bool embeddingAllowed = false;
         for (int i = 0; i < n; i++)
         {
             int r = sfnt + 12 + i * 16;
@@ -78,28 +78,28 @@ public static class WatermarkFontFile
                 bool rightsOk = permission == 0 || permission == 8 || (version <= 2 && (permission & 8) != 0);
                 // 0x100 forbids subsetting and 0x200 allows bitmaps only. With no OS/2 table this
                 // stays false and the font is rejected.
-                os2Fresh = rightsOk && (version <= 1 || (fsType & 0x300) == 0);
+                embeddingAllowed = rightsOk && (version <= 1 || (fsType & 0x300) == 0);
             }
         }
-        if (!os2Fresh) throw new InvalidDataException("The font does not allow editable/installable outline embedding with subsetting.");
+        if (!embeddingAllowed) throw new InvalidDataException("The font does not allow editable/installable outline embedding with subsetting.");
 
         // Header and directory come first, then each table padded to 4 bytes: with n = 10, tables
         // start at 172, and a 13-byte table takes 16.
-        int out0 = 12 + n * 16;
-        foreach (var r in rows) out0 = checked(out0 + ((r.Length + 3) & ~3));
-        var result = new byte[out0];
+        int fileLength = 12 + n * 16;
+        foreach (var r in rows) fileLength = checked(fileLength + ((r.Length + 3) & ~3));
+        var result = new byte[fileLength];
         // numTables and its search fields are copied as-is, since the table count does not change.
         Buffer.BlockCopy(bytes, sfnt, result, 0, 12);
-        int dir = 12 + n * 16, head = -1;
+        int dataOffset = 12 + n * 16, head = -1;
         for (int i = 0; i < rows.Count; i++)
         {
             var row = rows[i]; int r = 12 + i * 16;
-            Buffer.BlockCopy(bytes, row.Offset, result, dir, row.Length);
+            Buffer.BlockCopy(bytes, row.Offset, result, dataOffset, row.Length);
             // checksumAdjustment must be zero while the head checksum and the file sum are
             // computed.
-            if (row.Tag == 0x68656164 && row.Length >= 12) { head = dir; Put32(result, dir + 8, 0); }
-            Put32(result, r, row.Tag); Put32(result, r + 4, Sum(result, dir, row.Length)); Put32(result, r + 8, (uint)dir); Put32(result, r + 12, (uint)row.Length);
-            dir += (row.Length + 3) & ~3;
+            if (row.Tag == 0x68656164 && row.Length >= 12) { head = dataOffset; Put32(result, dataOffset + 8, 0); }
+            Put32(result, r, row.Tag); Put32(result, r + 4, Sum(result, dataOffset, row.Length)); Put32(result, r + 8, (uint)dataOffset); Put32(result, r + 12, (uint)row.Length);
+            dataOffset += (row.Length + 3) & ~3;
         }
         // Makes the whole file sum to 0xB1B0AFBA, wrapping on underflow.
         if (head >= 0) Put32(result, head + 8, 0xB1B0AFBA - Sum(result, 0, result.Length));

@@ -135,12 +135,12 @@ namespace QuaroTro
         {
             // The click comes from a button inside the row template. The row container is found so
             // that its data item can be recovered.
-            var button = FindAnchestor<ListViewItem>((DependencyObject)e.OriginalSource) as ListViewItem;
-            if (button == null)
+            var row = FindAnchestor<ListViewItem>((DependencyObject)e.OriginalSource);
+            if (row == null)
             {
                 return;
             }
-            FileItem theItem = FileList.ItemContainerGenerator.ItemFromContainer(button) as FileItem;
+            FileItem theItem = FileList.ItemContainerGenerator.ItemFromContainer(row) as FileItem;
             if (theItem == null)
             {
                 return;
@@ -155,12 +155,12 @@ namespace QuaroTro
         /// <param name="e"></param>
         private void FileLocation(object sender, RoutedEventArgs e)
         {
-            var button = FindAnchestor<ListViewItem>((DependencyObject)e.OriginalSource) as ListViewItem;
-            if (button == null)
+            var row = FindAnchestor<ListViewItem>((DependencyObject)e.OriginalSource);
+            if (row == null)
             {
                 return;
             }
-            FileItem theItem = FileList.ItemContainerGenerator.ItemFromContainer(button) as FileItem;
+            FileItem theItem = FileList.ItemContainerGenerator.ItemFromContainer(row) as FileItem;
             if (theItem == null)
             {
                 return;
@@ -178,12 +178,12 @@ namespace QuaroTro
         /// <param name="e"></param>
         private void DeleteFile(object sender, RoutedEventArgs e)
         {
-            var button = FindAnchestor<ListViewItem>((DependencyObject)e.OriginalSource) as ListViewItem;
-            if (button == null)
+            var row = FindAnchestor<ListViewItem>((DependencyObject)e.OriginalSource);
+            if (row == null)
             {
                 return;
             }
-            PdfFileItem theItem = FileList.ItemContainerGenerator.ItemFromContainer(button) as PdfFileItem;
+            PdfFileItem theItem = FileList.ItemContainerGenerator.ItemFromContainer(row) as PdfFileItem;
             if (theItem == null)
             {
                 return;
@@ -381,7 +381,7 @@ namespace QuaroTro
                 {
                     // GetFullPath throws on malformed paths, which disables Convert. A relative
                     // path is also rejected, so output always goes to a rooted folder.
-                    string OP_Zone = System.IO.Path.GetFullPath(OutputFolder);
+                    System.IO.Path.GetFullPath(OutputFolder);
                     if (System.IO.Path.IsPathRooted(OutputFolder) == false)
                     {
                         return false;
@@ -659,7 +659,7 @@ namespace QuaroTro
             {
                 // REPORT OK cases count!
                 if (System.Windows.Application.Current is App theApp)
-                    theApp.do_stat("PDFToExcel", localItems.Count.ToString() + " Mode: " + go(SelectedConvertMode));
+                    theApp.do_stat("PDFToExcel", localItems.Count.ToString() + " Mode: " + mode_index2string(SelectedConvertMode));
 
                 string argument = "/select, \"" + convertedPathName + "\"";
                 SuccessInfo theSuccess = new SuccessInfo(argument);
@@ -690,8 +690,8 @@ namespace QuaroTro
                 return;
             }
             // Any tag other than "single" selects mode 1.
-            string groupName = selectedRadioButton.Tag as string;
-            switch (groupName)
+            string tag = selectedRadioButton.Tag as string;
+            switch (tag)
             {
                 case "single":
                     SelectedConvertMode = 0;
@@ -719,7 +719,7 @@ namespace QuaroTro
         /// Maps a mode number to its display label for statistics. Unknown values fall back to the
         /// single-sheet label.
         /// </summary>
-        internal static string go(int format)
+        internal static string mode_index2string(int format)
         {
             switch (format)
             {

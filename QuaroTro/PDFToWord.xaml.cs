@@ -175,10 +175,10 @@ where T : DependencyObject
             // Renumber so each PageIndex is 1 plus the pages before it. Counts 3, 5, 2 give 1, 4,
             // 9, and removing the first item gives 1, 6.
             int count = 1;
-            foreach (var item1 in items)
+            foreach (var fileItem in items)
             {
-                item1.PageIndex = count;
-                count += Math.Max(item1.PageCount, 0);
+                fileItem.PageIndex = count;
+                count += Math.Max(fileItem.PageCount, 0);
             }
             FileList.Items.Refresh();
             // A null name refreshes every binding, including isEnableConvertNow.
@@ -188,12 +188,12 @@ where T : DependencyObject
         // 选择输出文件夹
         private void ChooseOutPutFolder(object sender, RoutedEventArgs e)
         {
-            OpenFolderDialog openFileDialog = new OpenFolderDialog();
-            openFileDialog.AddToRecent = false;
-            openFileDialog.Multiselect = false;
-            if (openFileDialog.ShowDialog() == true)
+            OpenFolderDialog openFolderDialog = new OpenFolderDialog();
+            openFolderDialog.AddToRecent = false;
+            openFolderDialog.Multiselect = false;
+            if (openFolderDialog.ShowDialog() == true)
             {
-                OutputFolder = openFileDialog.FolderName;
+                OutputFolder = openFolderDialog.FolderName;
                 OnPropertyChanged();
             }
         }
@@ -242,17 +242,17 @@ where T : DependencyObject
         //添加文件夹
         private void AddFolder(object sender, RoutedEventArgs e)
         {
-            OpenFolderDialog openFileDialog = new OpenFolderDialog();
-            openFileDialog.AddToRecent = false;
-            openFileDialog.Multiselect = true;
-            if (openFileDialog.ShowDialog() == true)
+            OpenFolderDialog openFolderDialog = new OpenFolderDialog();
+            openFolderDialog.AddToRecent = false;
+            openFolderDialog.Multiselect = true;
+            if (openFolderDialog.ShowDialog() == true)
             {
                 int count = 1;
                 foreach (var item in items)
                 {
                     count += Math.Max(item.PageCount, 0);
                 }
-                string[] list = openFileDialog.FolderNames;
+                string[] list = openFolderDialog.FolderNames;
                 foreach (string dir in list)
                 {
                     // Only files directly in each folder are read; subfolders are not searched.
@@ -510,13 +510,13 @@ where T : DependencyObject
                 return;
             }
 
-            Waiting dd = UiHelpers.CreateWaitingDialog();
+            Waiting window = UiHelpers.CreateWaitingDialog();
             string finalPathName = null;
             // The last file written, selected by the success dialog; none written is a failure.
             string convertedPathName = null;
             // Runs on a thread-pool thread inside Waiting, so it must not touch UI elements. An
-            // exception ends the whole batch and its message becomes dd.Message.
-            dd.theAction = () =>
+            // exception ends the whole batch and its message becomes window.Message.
+            window.theAction = () =>
             {
                 foreach (var item in localItems)
                 {
@@ -558,14 +558,14 @@ where T : DependencyObject
                     throw new IOException(LocalizationManager.GetString("Common_OperationFailed"));
             };
             // ShowDialog returns only after the action has finished or failed.
-            dd.ShowDialog();
-            if (dd.Message != "")
+            window.ShowDialog();
+            if (window.Message != "")
             {
                 // 记录统计日志
                 var app = Application.Current as App;
-                app?.do_stat("PDFToWord", dd.Message);
+                app?.do_stat("PDFToWord", window.Message);
                 // 报错
-                UiHelpers.ShowErrorWithDetail(this, dd.Message);
+                UiHelpers.ShowErrorWithDetail(this, window.Message);
             }
             else
             {
@@ -573,7 +573,7 @@ where T : DependencyObject
                 var app = Application.Current as App;
                 // Logs the number of PDFs handed to the loop, for example "3 Mode: Retain Layout".
                 // Files skipped for an empty range are still counted.
-                app?.do_stat("PDFToWord", localItems.Count.ToString() + " Mode: " + PDFToWord.he(SelectedConvertMode));
+                app?.do_stat("PDFToWord", localItems.Count.ToString() + " Mode: " + PDFToWord.mode_index2string(SelectedConvertMode));
                 // 打开目标文件
                 string theFileOrFolder = "/select, \"" + convertedPathName + "\"";
                 SuccessInfo win = new SuccessInfo(theFileOrFolder);
@@ -619,7 +619,7 @@ where T : DependencyObject
         /// <summary>
         /// Label for the statistics log. Any value other than 1 is logged as editing.
         /// </summary>
-        internal static string he(int format)
+        internal static string mode_index2string(int format)
         {
             switch (format)
             {

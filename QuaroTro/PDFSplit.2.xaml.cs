@@ -125,12 +125,12 @@ namespace QuaroTro
         }
         void ChooseOutPutFolder(object sender, RoutedEventArgs e)
         {
-            OpenFolderDialog openFileDialog = new OpenFolderDialog();
-            openFileDialog.AddToRecent = false;
-            openFileDialog.Multiselect = false;
-            if (openFileDialog.ShowDialog() == true)
+            OpenFolderDialog openFolderDialog = new OpenFolderDialog();
+            openFolderDialog.AddToRecent = false;
+            openFolderDialog.Multiselect = false;
+            if (openFolderDialog.ShowDialog() == true)
             {
-                this.OutputFolder = openFileDialog.FolderName;
+                this.OutputFolder = openFolderDialog.FolderName;
                 OnPropertyChanged();
             }
         }
@@ -177,12 +177,12 @@ namespace QuaroTro
 
         void AddFolder(object sender, RoutedEventArgs e)
         {
-            OpenFolderDialog openFileDialog = new OpenFolderDialog();
-            openFileDialog.AddToRecent = false;
-            openFileDialog.Multiselect = true;
+            OpenFolderDialog openFolderDialog = new OpenFolderDialog();
+            openFolderDialog.AddToRecent = false;
+            openFolderDialog.Multiselect = true;
 
             // Display OpenFileDialog by calling ShowDialog method;
-            Nullable<bool> result = openFileDialog.ShowDialog();
+            Nullable<bool> result = openFolderDialog.ShowDialog();
 
             if (result == true)
             {
@@ -192,7 +192,7 @@ namespace QuaroTro
                     start_index += Math.Max(fi.PageCount, 0);
                 }
 
-                string[] foldNames = openFileDialog.FolderNames;
+                string[] foldNames = openFolderDialog.FolderNames;
                 foreach (string foldName in foldNames)
                 {
                     // Only the folder's top level is scanned, and the extension test ignores case.

@@ -61,8 +61,7 @@ namespace QuaroTro
             if (pdfFile == null) {
                 return;
             }
-            string? file = pdfFile.FileName;
-            Process.Start("explorer.exe", "\"" + file + "\"");
+            Process.Start("explorer.exe", "\"" + pdfFile.FileName + "\"");
         }
         void FileLocation(object sender, RoutedEventArgs e) {
             ListViewItem? item = FindAnchestor<ListViewItem?>((DependencyObject)e.OriginalSource);
@@ -73,8 +72,7 @@ namespace QuaroTro
             if (pdfFile == null) {
                 return;
             }
-            string? file = pdfFile.FileName;
-            string str_argument = "/select, \"" + file + "\"";
+            string str_argument = "/select, \"" + pdfFile.FileName + "\"";
             Process.Start("explorer.exe", str_argument);
             return;
         }
@@ -92,9 +90,9 @@ namespace QuaroTro
             // 1. After a removal it is rebuilt, so with files of 10 and 5 pages the indexes become
             // 1 and 11.
             int pageIndexnew = 1;
-            foreach (PdfFileItem i in items) {
-                i.PageIndex = pageIndexnew;
-                pageIndexnew += Math.Max(i.PageCount, 0);
+            foreach (PdfFileItem fileItem in items) {
+                fileItem.PageIndex = pageIndexnew;
+                pageIndexnew += Math.Max(fileItem.PageCount, 0);
             }
             // items is a plain List with no change notifications, so the view is refreshed by hand
             // after every change.
@@ -211,8 +209,7 @@ namespace QuaroTro
             return;
         }
         void CheckExistOrCreate(string OutputFolder) {
-            bool isExists = System.IO.Directory.Exists(OutputFolder);
-            if (!isExists)
+            if (!System.IO.Directory.Exists(OutputFolder))
             {
                 System.IO.Directory.CreateDirectory(OutputFolder);
             }

@@ -102,10 +102,10 @@ namespace QuaroTro
             // PageIndex is a 1-based running sum of earlier page counts. With counts 3 and 5 the
             // indexes are 1 and 4. It is renumbered after a removal so there are no gaps.
             int pageindex = 1;
-            foreach (PdfFileItem obj in items)
+            foreach (PdfFileItem item in items)
             {
-                obj.PageIndex = pageindex;
-                pageindex += Math.Max(obj.PageCount, 0);
+                item.PageIndex = pageindex;
+                pageindex += Math.Max(item.PageCount, 0);
             }
             FileList.Items.Refresh();
             OnPropertyChanged();
@@ -134,9 +134,9 @@ namespace QuaroTro
                 // The next index is one past the pages already listed. Two existing files of 3 and
                 // 5 pages give 9.
                 int pageindex = 1;
-                foreach (PdfFileItem obj in items)
+                foreach (PdfFileItem item in items)
                 {
-                    pageindex += Math.Max(obj.PageCount, 0);
+                    pageindex += Math.Max(item.PageCount, 0);
                 }
                 foreach (String file in fileNames)
                 {
@@ -168,9 +168,9 @@ namespace QuaroTro
             if (dlg.ShowDialog() == true)
             {
                 int pageindex = 1;
-                foreach (PdfFileItem obj in items)
+                foreach (PdfFileItem item in items)
                 {
-                    pageindex += Math.Max(obj.PageCount, 0);
+                    pageindex += Math.Max(item.PageCount, 0);
                 }
                 String[] folders = dlg.FolderNames;
                 foreach (String folder in folders)
@@ -282,7 +282,7 @@ namespace QuaroTro
             // Validate all the bindings on the children
             for (int i = 0; i != VisualTreeHelper.GetChildrenCount(parent); ++i)
             {
-                DependencyObject child = (VisualTreeHelper.GetChild(parent, i) as DependencyObject);
+                DependencyObject child = VisualTreeHelper.GetChild(parent, i);
                 if (!IsValid(child)) { return false; }
             }
             return true;
@@ -333,7 +333,7 @@ namespace QuaroTro
             String convertedPathName = null;
             w.theAction = () =>
             {
-                foreach (PdfFileItem obj in items)
+                foreach (PdfFileItem item in items)
                 {
                     String folder = OutputFolder;
                     // Both kinds of trailing separator are stripped and one backslash is appended,
@@ -341,29 +341,29 @@ namespace QuaroTro
                     folder = folder.TrimEnd('\\');
                     folder = folder.TrimEnd('/');
                     folder += "\\";
-                    finalPathName = folder + System.IO.Path.GetFileNameWithoutExtension(obj.FileName) + ".html";
+                    finalPathName = folder + System.IO.Path.GetFileNameWithoutExtension(item.FileName) + ".html";
                     int idx = 1;
                     // The unique-name loop never overwrites an existing file. If "report.html"
                     // exists it tries "report1.html", then "report2.html", and so on until a free
                     // name turns up.
                     while (System.IO.Path.Exists(finalPathName))
                     {
-                        finalPathName = folder + System.IO.Path.GetFileNameWithoutExtension(obj.FileName) + idx.ToString() + ".html";//每次改变个数值
+                        finalPathName = folder + System.IO.Path.GetFileNameWithoutExtension(item.FileName) + idx.ToString() + ".html";//每次改变个数值
                         idx++;
                     }
 
-                    int startpage = obj.StartPage;
-                    int endpage = obj.EndPage;
+                    int startpage = item.StartPage;
+                    int endpage = item.EndPage;
                     // The entered range is clamped to the file. For a 10-page PDF, start 0 and end
                     // 99 become 1..10. If the range is still empty after clamping, for example
                     // start 8 and end 3, the file is skipped without starting the helper.
                     if (startpage < 1)
                         startpage = 1;
-                    if (endpage > obj.PageCount)
-                        endpage = obj.PageCount;
+                    if (endpage > item.PageCount)
+                        endpage = item.PageCount;
                     if (endpage >= startpage)
                     {
-                        callConsoleExe(obj.FileName, finalPathName, startpage, endpage);
+                        callConsoleExe(item.FileName, finalPathName, startpage, endpage);
                         convertedPathName = finalPathName;
                     }
                 }
@@ -376,19 +376,19 @@ namespace QuaroTro
             // then records that message; otherwise it records how many files were listed.
             if (w.Message != "")
             {
-                App? app0 = Application.Current as App;
-                if (app0 != null)
+                App? app = Application.Current as App;
+                if (app != null)
                 {
-                    app0.do_stat("PDFToHtml", w.Message);
+                    app.do_stat("PDFToHtml", w.Message);
                 }
                 UiHelpers.ShowErrorWithDetail(this, w.Message);
             }
             else
             {
-                App? app0 = Application.Current as App;
-                if (app0 != null)
+                App? app = Application.Current as App;
+                if (app != null)
                 {
-                    app0.do_stat("PDFToHtml", items.Count.ToString());
+                    app.do_stat("PDFToHtml", items.Count.ToString());
                 }
                 // convertedPathName holds the target of the last file written, so only that file
                 // is selected when its location is opened.

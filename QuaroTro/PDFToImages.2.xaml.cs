@@ -351,7 +351,7 @@ namespace QuaroTro
 
                 // Declared outside the action so that after the dialog it still holds the last
                 // file's output path, which the success dialog selects.
-                string firstPathName = null;
+                string finalPathName = null;
 
             waitingDialog.theAction = new Action(()=>
                 {
@@ -366,27 +366,27 @@ namespace QuaroTro
 
                     // TIF writes one multi-page file per document; other formats write into a
                     // subfolder named after the document.
-                    firstPathName = newFolder + System.IO.Path.GetFileNameWithoutExtension(aItem.FileName);
+                    finalPathName = newFolder + System.IO.Path.GetFileNameWithoutExtension(aItem.FileName);
                     if (this.SelectedImageFormat == (int)PDFToImageType.Tif)
                     {
-                        firstPathName += ".tif";
+                        finalPathName += ".tif";
                     }
                     else
                     {
-                        firstPathName += "\\";
+                        finalPathName += "\\";
                     }
                     // The counter is appended directly to the name: if "report" exists, "report1"
                     // is tried, then "report2", and so on.
                     int nameCounter = 1;
-                        while (System.IO.Path.Exists(firstPathName))
+                        while (System.IO.Path.Exists(finalPathName))
                         {
                         if (this.SelectedImageFormat == (int)PDFToImageType.Tif)
                         {
-                            firstPathName = newFolder + System.IO.Path.GetFileNameWithoutExtension(aItem.FileName) + nameCounter.ToString() + ".tif" ;
+                            finalPathName = newFolder + System.IO.Path.GetFileNameWithoutExtension(aItem.FileName) + nameCounter.ToString() + ".tif" ;
                         }
                         else
                         {
-                            firstPathName = newFolder + System.IO.Path.GetFileNameWithoutExtension(aItem.FileName) +nameCounter.ToString() +  "\\";
+                            finalPathName = newFolder + System.IO.Path.GetFileNameWithoutExtension(aItem.FileName) +nameCounter.ToString() +  "\\";
                         }
                             nameCounter++;
                         }
@@ -395,10 +395,10 @@ namespace QuaroTro
                         // the conversion call.
                         if (this.SelectedImageFormat != (int)PDFToImageType.Tif)
                         {
-                            System.IO.Directory.CreateDirectory(firstPathName);
+                            System.IO.Directory.CreateDirectory(finalPathName);
                         }
 
-                        int StatusReport = 0;
+                        int number_of_files = 0;
                         int page_from = aItem.StartPage;
                         int page_to = aItem.EndPage;
 
@@ -416,10 +416,10 @@ namespace QuaroTro
                             null,
                             (uint)(page_from -1),
                             (uint)(page_to - page_from + 1),
-                            firstPathName,
+                            finalPathName,
                             (uint)this.SelectedImageQuality,
                             (uint)this.SelectedImageFormat,
-                            ref StatusReport);
+                            ref number_of_files);
                             // A failure code ends the run, with the file's name in the message.
                             if (ret_value != 0)
                             {
@@ -463,7 +463,7 @@ namespace QuaroTro
 
             // The success dialog gets an Explorer "/select," argument that points at the last
             // output.
-            string combineStr = "/select, \"" + firstPathName + "\"";
+            string combineStr = "/select, \"" + finalPathName + "\"";
             SuccessInfo successInfo = new SuccessInfo(
               
                 combineStr);

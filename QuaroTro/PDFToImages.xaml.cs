@@ -106,10 +106,10 @@ namespace QuaroTro
             // After a removal, PageIndex is rebuilt as each file's 1-based offset in the combined
             // page sequence. With files of 3 and 5 pages, they get 1 and 4.
             int pageindex = 1;
-            foreach (var item1 in items)
+            foreach (var fileItem in items)
             {
-                item1.PageIndex = pageindex;
-                pageindex += Math.Max(item1.PageCount, 0);
+                fileItem.PageIndex = pageindex;
+                pageindex += Math.Max(fileItem.PageCount, 0);
             }
             FileList.Items.Refresh();
             OnPropertyChanged();
@@ -598,11 +598,11 @@ namespace QuaroTro
         public override ValidationResult Validate(object value,
             System.Globalization.CultureInfo cultureInfo)
         {
-            int percent = 0;
+            int page_index = 0;
             try
             {
                 if (((string)value).Length > 0)
-                    percent = int.Parse((string)value);
+                    page_index = int.Parse((string)value);
                 else
                     return new ValidationResult(false, LocalizationManager.GetString("Common_InvalidInput"));
             }

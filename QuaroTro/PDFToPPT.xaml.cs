@@ -381,13 +381,13 @@ namespace QuaroTro
             {
                 foreach (var scrItem in items)
                 {
-                    string obj = OutputFolder;
+                    string folder = OutputFolder;
                     // Trailing separators are stripped and one backslash added, so "C:\out\" and
                     // "C:\out" both give "C:\out\name.pptx".
-                    obj = obj.TrimEnd('\\');
-                    obj = obj.TrimEnd('/');
-                    obj += "\\";
-                    finalPathName = obj + System.IO.Path.GetFileNameWithoutExtension(scrItem.FileName) + ".pptx";
+                    folder = folder.TrimEnd('\\');
+                    folder = folder.TrimEnd('/');
+                    folder += "\\";
+                    finalPathName = folder + System.IO.Path.GetFileNameWithoutExtension(scrItem.FileName) + ".pptx";
                     int newNameCount = 1;
                     // Existing outputs are never overwritten: a counter is appended until the name
                     // is free, e.g. "report.pptx" taken gives "report1.pptx", then "report2.pptx".
@@ -395,7 +395,7 @@ namespace QuaroTro
                     // base name also get distinct outputs.
                     while (System.IO.Path.Exists(finalPathName))
                     {
-                        finalPathName = obj + System.IO.Path.GetFileNameWithoutExtension(scrItem.FileName) + newNameCount.ToString() + ".pptx";
+                        finalPathName = folder + System.IO.Path.GetFileNameWithoutExtension(scrItem.FileName) + newNameCount.ToString() + ".pptx";
                         newNameCount++;
                     }
                     int startpage = scrItem.StartPage;
